@@ -1,0 +1,10 @@
+namespace BelroZa
+{
+    public class PluginInfo
+    {
+        public PluginInfo()
+        {
+        }
+        public static int version = 100000001;
+    }
+}
