@@ -93,7 +93,7 @@ namespace Planning {
 				.GroupBy(p => new { p.Index, p.Mirrored })  // Moreover, remove duplicate plans given a single plan, only pick the one with the best jaccard.
 				.SelectMany(group => group.Take(1)).ToList();
 			//  D: Find the best scaler for each of uniq_plans["index"].
-			bool dimensionsFiltering = CustomSettingsPresenter.CustomSettings.FilterOnDimensions();
+			bool dimensionsFiltering = FilterOnDimensions();
 			FindBestScalers(uniquePlans, dimensionsFiltering);
 			//  E: Get uniq plan versions.
 			List<LibraryPlanTransformer> best = uniquePlans.Where(p => p.AllowedDimensions).ToList();

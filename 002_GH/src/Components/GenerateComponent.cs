@@ -421,7 +421,7 @@ namespace BelroZa.Components
             }
             catch (Exception e)
             {
-                ErrorLogging.Logger.LogError(e, "TorbeFen", PluginInfo.version);
+                PluginUtils.ErrorLogging.Logger.LogError(e, "TorbeFen", PluginInfo.version);
             }
         }
 
@@ -1277,7 +1277,7 @@ namespace BelroZa.Components
                 string serializedInput = IO.Serialize(new Total(input), true);
                 string resultString = "";
                 using (var content = new StringContent(serializedInput, System.Text.Encoding.UTF8, "application/json"))
-                using (var response = await GenerateHttpClient.PostAsync("https://generation-service.example/deploystage/myresource/", content).ConfigureAwait(false))
+                using (var response = await GenerateHttpClient.PostAsync(HP.GenerateEndpoint, content).ConfigureAwait(false))
                 {
                     resultString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)

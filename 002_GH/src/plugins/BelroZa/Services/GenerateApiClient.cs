@@ -12,7 +12,7 @@ namespace BelroZa.Services
     {
         private static readonly HttpClient HttpClient = CreateHttpClient();
 
-        internal const string Endpoint = "https://generate-api.example/deploystage/myresource/";
+        internal static string Endpoint => Yolo.Settings.HP.GenerateEndpoint;
 
         internal static async Task<Planning.Generate.Output.Output> GetUsageAsync(string email)
         {

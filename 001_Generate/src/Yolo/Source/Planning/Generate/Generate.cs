@@ -69,7 +69,7 @@ namespace Planning.Generate
                 string serializedInput = IO.Serialize(new Total(input), true);
                 using var content = new StringContent(serializedInput, Encoding.UTF8, "application/json");
                 using var response = await client.PostAsync(
-                        "https://plan-generator.example/deploystage/myresource/",
+                        HP.GenerateEndpoint,
                         content)
                     .ConfigureAwait(false);
                 string result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -94,7 +94,7 @@ namespace Planning.Generate
         private async Task<Action> ProcessResponseAsync(Planning.Generate.Input.Input originalInput, string result)
         {
             bool ok = false;
-            var output = IO.SafeDeserialize<Planning.Generate.Output.Output>(result, true, ref ok);
+            var output = IO.SafeDeserialize<Planning.Generate.Output.Output>(result, true, out ok);
             if (output == null || !ok || !output.ok)
             {
                 return CreateFailurePublication();

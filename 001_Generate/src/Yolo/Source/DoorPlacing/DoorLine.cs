@@ -1,0 +1,19 @@
+namespace Yolo.DoorPlacing
+{
+    using Geometry;
+
+    public class DoorLine
+    {
+        public PFLine Line { get; set; }
+
+        public DoorLine(PFLine line)
+        {
+            Line = line;
+        }
+
+        internal DoorLine Copy()
+        {
+            return new DoorLine(new PFLine(Line.Start(), Line.End()));
+        }
+    }
+}

@@ -1,0 +1,188 @@
+namespace Yolo.DrawingPlan
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using IntPoint = ClipperLib.IntPoint;
+    using Clipper2Lib;
+    using Geometry;
+    using Yolo.DoorPlacing.PlacePoint;
+    using Yolo.Entities;
+    using Yolo.Furnishing;
+    using Yolo.Furnishing.Entities;
+    using Yolo.Settings;
+
+    public class Drawing
+    {
+        public List<PFPolygon> ExteriorWalls { get; set; } = new List<PFPolygon>();
+
+        public List<PFPolygon> InteriorWalls { get; set; } = new List<PFPolygon>();
+
+        public List<PFPolyline> Doors { get; set; } = new List<PFPolyline>();
+
+        public List<PFLine> Glass { get; set; } = new List<PFLine>();
+
+        public List<PFPolygon> WindowFrames { get; set; } = new List<PFPolygon>();
+
+        public List<PFPolygon> FurniturePolygons { get; set; } = new List<PFPolygon>();
+
+        public List<FurniturePoint> FurniturePoints { get; set; } = new List<FurniturePoint>();
+
+        internal static Drawing Make(Plan plan)
+        {
+            int ext = CustomSettingsPresenter.CustomSettings.SelectedWallWidthExterior;
+            int inn = CustomSettingsPresenter.CustomSettings.SelectedWallWidthInterior;
+            var drawing = new Drawing();
+            var boundary = Clip.Paths(new[] { plan.Boundary });
+            var ring = Clipper.Difference(boundary, Clipper.InflatePaths(boundary, -ext, JoinType.Miter, EndType.Polygon), FillRule.NonZero);
+            var openings = new List<PFPolygon>();
+            foreach (var room in plan.Rooms.Where(r => r.Entrance != null))
+            {
+                DoorPoint door = room.Entrance;
+                IntPoint p = door.Point.ToIntPoint();
+                var wall = room.Boundary.ExplodeToLines().OrderBy(l => Clip.Distance(p, l.Start(), l.End())).First();
+                var (u, n) = Clip.Frame(room.Boundary, wall.Start(), wall.End());
+                openings.Add(Clip.Box(p.X, p.Y, u, door.Width / 2.0, ext + inn));
+                double s = door.Mirrored ? -1 : 1, w = door.Width;
+                double hx = p.X - s * u.X * w / 2, hy = p.Y - s * u.Y * w / 2;
+                drawing.Doors.Add(new PFPolyline(new[] { Clip.P(hx, hy), Clip.P(hx + n.X * w, hy + n.Y * w) }));
+                drawing.Doors.Add(new PFPolyline(Enumerable.Range(0, 9).Select(i => i * Math.PI / 16).Select(t =>
+                    Clip.P(hx + w * (n.X * Math.Cos(t) + s * u.X * Math.Sin(t)), hy + w * (n.Y * Math.Cos(t) + s * u.Y * Math.Sin(t))))));
+                var type = door.Point == plan.Entrance?.Point ? FurnitureType.EntranceDoor : FurnitureType.InteriorDoor;
+                drawing.FurniturePoints.Add(new FurniturePoint(type, new PFPoint(p), Math.Atan2(-n.X, n.Y)) { Mirrored = door.Mirrored });
+            }
+
+            var holes = Clip.Paths(openings);
+            drawing.ExteriorWalls = Clip.Polygons(Clipper.Difference(ring, holes, FillRule.NonZero));
+            var interior = Clip.Paths(plan.InteriorWall.Select(l => Clip.Box(l.Start(), l.End(), inn / 2.0)));
+            holes.AddRange(ring);
+            drawing.InteriorWalls = Clip.Polygons(Clipper.Difference(Clipper.Union(interior, FillRule.NonZero), holes, FillRule.NonZero));
+
+            foreach (var room in plan.Rooms)
+            {
+                foreach (var piece in room.Facade)
+                {
+                    var (u, n) = Clip.Frame(room.Boundary, piece.Start(), piece.End());
+                    double len = piece.Length() - 2 * ext;
+                    if (len <= 0)
+                    {
+                        continue;
+                    }
+
+                    double cx = (piece.Start().X + piece.End().X) / 2.0 + n.X * ext / 2, cy = (piece.Start().Y + piece.End().Y) / 2.0 + n.Y * ext / 2;
+                    drawing.Glass.Add(new PFLine(Clip.P(cx - u.X * len / 2, cy - u.Y * len / 2), Clip.P(cx + u.X * len / 2, cy + u.Y * len / 2)));
+                    drawing.WindowFrames.Add(Clip.Box(cx, cy, u, len / 2, ext / 2.0));
+                }
+
+                var set = room.FurnitureDesigner.FurnitureOptions.FirstOrDefault();
+                if (set != null)
+                {
+                    drawing.FurniturePolygons.AddRange(set.Polys.SelectMany(l => l.Outlines()));
+                    drawing.FurniturePolygons.AddRange(set.Corners.Select(c => c.Outline()));
+                    drawing.FurniturePoints.AddRange(set.Points.Select(p => p.Copy()));
+                }
+            }
+
+            return drawing;
+        }
+
+        public void Rotate(IntPoint anchor, double radians)
+        {
+            foreach (var geometry in Geometries())
+            {
+                geometry.Rotate(anchor, radians);
+            }
+
+            FurniturePoints.ForEach(p => p.Rotate(anchor, radians));
+        }
+
+        public void Translate(IntPoint vector)
+        {
+            foreach (var geometry in Geometries())
+            {
+                geometry.Translate(vector);
+            }
+
+            FurniturePoints.ForEach(p => p.Point.Translate(vector));
+        }
+
+        internal Drawing Copy()
+        {
+            return new Drawing
+            {
+                ExteriorWalls = ExteriorWalls.Select(p => p.DeepCopy()).ToList(),
+                InteriorWalls = InteriorWalls.Select(p => p.DeepCopy()).ToList(),
+                Doors = Doors.Select(p => p.DeepCopy()).ToList(),
+                Glass = Glass.Select(Plan.CopyLine).ToList(),
+                WindowFrames = WindowFrames.Select(p => p.DeepCopy()).ToList(),
+                FurniturePolygons = FurniturePolygons.Select(p => p.DeepCopy()).ToList(),
+                FurniturePoints = FurniturePoints.Select(p => p.Copy()).ToList(),
+            };
+        }
+
+        private IEnumerable<PFMultiPoint> Geometries()
+        {
+            return ExteriorWalls.Concat<PFMultiPoint>(InteriorWalls).Concat(Doors).Concat(Glass).Concat(WindowFrames).Concat(FurniturePolygons);
+        }
+    }
+
+    // Small integer-mm geometry helpers on top of Clipper2 for the plan code.
+    internal static class Clip
+    {
+        internal static IntPoint P(double x, double y)
+        {
+            return new IntPoint((long)Math.Round(x), (long)Math.Round(y));
+        }
+
+        internal static Paths64 Paths(IEnumerable<PFPolygon> polygons)
+        {
+            var paths = new Paths64();
+            foreach (var polygon in polygons)
+            {
+                var path = new Path64(polygon.Points.Select(p => new Point64(p.X, p.Y)));
+                if (!Clipper.IsPositive(path))
+                {
+                    path.Reverse();
+                }
+
+                paths.Add(path);
+            }
+
+            return paths;
+        }
+
+        internal static List<PFPolygon> Polygons(Paths64 paths)
+        {
+            return paths.Select(path => new PFPolygon(path.Select(p => new IntPoint(p.X, p.Y)))).ToList();
+        }
+
+        internal static double Distance(IntPoint p, IntPoint a, IntPoint b)
+        {
+            double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
+            double t = l2 == 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / l2, 0, 1);
+            return Math.Sqrt(Math.Pow(p.X - a.X - t * dx, 2) + Math.Pow(p.Y - a.Y - t * dy, 2));
+        }
+
+        // Unit direction a->b and the unit normal pointing into the polygon.
+        internal static ((double X, double Y) U, (double X, double Y) N) Frame(PFPolygon polygon, IntPoint a, IntPoint b)
+        {
+            double len = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
+            (double X, double Y) u = ((b.X - a.X) / len, (b.Y - a.Y) / len), n = (-u.Y, u.X);
+            bool inside = polygon.Contains(P((a.X + b.X) / 2.0 + n.X * 10, (a.Y + b.Y) / 2.0 + n.Y * 10));
+            return (u, inside ? n : (-n.X, -n.Y));
+        }
+
+        // Rectangle centred at (cx, cy), half extents halfU along u and halfV across it; counter-clockwise.
+        internal static PFPolygon Box(double cx, double cy, (double X, double Y) u, double halfU, double halfV)
+        {
+            return new PFPolygon(new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }.Select(k =>
+                P(cx + k.Item1 * halfU * u.X - k.Item2 * halfV * u.Y, cy + k.Item1 * halfU * u.Y + k.Item2 * halfV * u.X)));
+        }
+
+        internal static PFPolygon Box(IntPoint a, IntPoint b, double halfWidth)
+        {
+            double len = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
+            return Box((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0, ((b.X - a.X) / len, (b.Y - a.Y) / len), len / 2, halfWidth);
+        }
+    }
+}

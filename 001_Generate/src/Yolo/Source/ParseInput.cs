@@ -1,0 +1,254 @@
+namespace Yolo
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Clipper2Lib;
+    using Geometry;
+    using Yolo.DoorPlacing;
+    using Yolo.DoorPlacing.PlacePoint;
+    using Yolo.DrawingPlan;
+    using Yolo.Entities;
+    using Yolo.Furnishing;
+    using Yolo.Furnishing.Entities;
+    using Yolo.Library;
+    using IntPoint = ClipperLib.IntPoint;
+
+    public class ParseInput
+    {
+        private const double Tolerance = 5;
+        private const int MinDoorWall = 900;
+        private readonly PFPolygon boundary;
+        private readonly List<PFPolyline> facades;
+        private readonly IntPoint entrance;
+
+        // The internal walls follow from the rooms' shared edges, so that argument is not needed here.
+        public ParseInput(PFPolygon boundary, IEnumerable<PFPolyline> internalWalls, IEnumerable<PFPolyline> facades, IntPoint entrance)
+        {
+            this.boundary = boundary;
+            this.facades = facades?.ToList() ?? new List<PFPolyline>();
+            this.entrance = entrance;
+        }
+
+        public Plan MakePlanFromLibraryPlan(LibraryFloorplan libraryPlan, bool _, bool __)
+        {
+            var plan = MakePlanGeometry(false, libraryPlan.Rooms.Select(r => r.RoomFunction).ToList(),
+                libraryPlan.Rooms.Select(r => r.Boundary.DeepCopy()).ToList());
+            if (plan.Meta.ParsedInputToRoomsCorrectly)
+            {
+                try
+                {
+                    CompletePlan(plan, false);
+                }
+                catch (InvalidOperationException)
+                {
+                    plan.Meta.ParsedInputToRoomsCorrectly = false;
+                }
+            }
+
+            return plan;
+        }
+
+        public Plan MakePlanGeometry(bool _, List<string> functions, List<PFPolygon> polygons)
+        {
+            var plan = new Plan
+            {
+                Boundary = boundary.DeepCopy(),
+                Facades = facades.Select(f => f.DeepCopy()).ToList(),
+                Rooms = functions.Select((f, i) => new Room(polygons[i], f)).ToArray(),
+            };
+            var edges = boundary.ExplodeToLines();
+            var nearest = edges.OrderBy(e => Clip.Distance(entrance, e.Start(), e.End())).First();
+            var inward = Clip.Frame(boundary, nearest.Start(), nearest.End()).N;
+            plan.Entrance = new FurniturePoint(FurnitureType.EntranceDoor, new PFPoint(Project(entrance, nearest.Start(), nearest.End())),
+                Math.Atan2(-inward.X, inward.Y));
+            plan.Meta.ParsedInputToRoomsCorrectly = Tiles(polygons);
+            if (!polygons.All(p => p.Points.Count >= 3))
+            {
+                return plan;
+            }
+
+            var facadeEdges = facades.SelectMany(f => f.ExplodeToLines()).ToList();
+            var splitters = boundary.Points.Concat(facades.SelectMany(f => f.Points)).Concat(polygons.SelectMany(p => p.Points)).ToList();
+            foreach (var room in plan.Rooms)
+            {
+                foreach (var edge in room.Boundary.ExplodeToLines())
+                {
+                    foreach (var (piece, kind) in Pieces(edge, splitters, p =>
+                        On(p, facadeEdges) ? "F" : On(p, edges) ? "B" : Neighbour(plan, room, p) is Room other ? "I" + Array.IndexOf(plan.Rooms, other) : "N"))
+                    {
+                        (kind == "F" ? room.Facade : kind == "B" ? room.BackWall : kind == "N" ? room.NonRoomWall : room.InternalWall).Add(piece);
+                    }
+                }
+            }
+
+            plan.BackWall = plan.Rooms.SelectMany(r => r.BackWall).Select(Plan.CopyLine).ToList();
+            plan.NonRoomWall = plan.Rooms.SelectMany(r => r.NonRoomWall).Select(Plan.CopyLine).ToList();
+            plan.InteriorWall = plan.Rooms.SelectMany(r => r.InternalWall)
+                .GroupBy(l => string.Join(";", new[] { l.Start(), l.End() }.Select(p => p.X + "," + p.Y).OrderBy(s => s)))
+                .Select(g => Plan.CopyLine(g.First())).ToList();
+            return plan;
+        }
+
+        public static void CompletePlan(Plan plan, bool _)
+        {
+            var entrancePoint = plan.Entrance?.Point.ToIntPoint();
+            var entranceRoom = entrancePoint == null ? null : plan.Rooms
+                .Where(r => r.Boundary.ExplodeToLines().Any(e => Clip.Distance(entrancePoint.Value, e.Start(), e.End()) <= Tolerance))
+                .OrderBy(r => IsOpen(r.RoomFunction) ? 0 : 1).FirstOrDefault();
+            for (int i = 0; i < plan.Rooms.Length; i++)
+            {
+                var room = plan.Rooms[i];
+                var shared = room.InternalWall.Where(l => l.Length() >= MinDoorWall).ToList();
+                var preferred = shared.Where(l => Neighbour(plan, room, l) is Room other && IsOpen(other.RoomFunction)).ToList();
+                room.DoorDesigner = new DoorDesigner { DoorOptions = (preferred.Any() ? preferred : shared).Select(l => new DoorLine(Plan.CopyLine(l))).ToList() };
+                if (room == entranceRoom)
+                {
+                    room.Entrance = new DoorPoint(plan.Entrance.Point, ExternalFurnitureLibrary.Sizes[FurnitureType.EntranceDoor].Width);
+                }
+                else if (room.DoorDesigner.DoorOptions.Count == 0)
+                {
+                    throw new InvalidOperationException($"Room {i} ({room.RoomFunction}) has no wall of at least {MinDoorWall} mm shared with another room for a door.");
+                }
+                else
+                {
+                    var line = room.DoorDesigner.DoorOptions[0].Line;
+                    room.Entrance = new DoorPoint(new PFPoint(Clip.P((line.Start().X + line.End().X) / 2.0, (line.Start().Y + line.End().Y) / 2.0)),
+                        ExternalFurnitureLibrary.Sizes[FurnitureType.InteriorDoor].Width);
+                }
+
+                var door = room.Entrance.Point.ToIntPoint();
+                room.FurnitureDesigner = new FurnitureDesigner
+                {
+                    FurnitureOptions = room.Boundary.ExplodeToLines()
+                        .OrderBy(e => Clip.Distance(door, e.Start(), e.End()) <= Tolerance ? 1 : 0).ThenByDescending(e => e.Length())
+                        .Select(e => Furnish(room, e, door)).Where(s => s != null).ToList()
+                };
+            }
+        }
+
+        private static bool IsOpen(string function)
+        {
+            return function == "Living" || function == "Circulation";
+        }
+
+        // One furniture set against the wall, from the room function's recipe, laid out from the end away from the door;
+        // null when the wall is too short.
+        private static FurnitureSet Furnish(Room room, PFLine wall, IntPoint door)
+        {
+            IntPoint a = wall.Start(), b = wall.End();
+            if (Clip.Distance(door, a, a) < Clip.Distance(door, b, b))
+            {
+                (a, b) = (b, a);
+            }
+
+            var (u, n) = Clip.Frame(room.Boundary, a, b);
+            double length = wall.Length(), rotation = Math.Atan2(-n.X, n.Y);
+            IntPoint At(double along, double off) => Clip.P(a.X + u.X * along + n.X * off, a.Y + u.Y * along + n.Y * off);
+            FurniturePoint Item(FurnitureType type, double along, double off = 0) =>
+                new FurniturePoint(type, new PFPoint(At(along, off + ExternalFurnitureLibrary.Sizes[type].Depth / 2.0)), rotation);
+            FurnitureLine Along(FurnitureType type) => new FurnitureLine(type, new PFPolyline(new[]
+                { At(0, ExternalFurnitureLibrary.Sizes[type].Depth / 2.0), At(length, ExternalFurnitureLibrary.Sizes[type].Depth / 2.0) }));
+            var set = new FurnitureSet();
+            switch (room.RoomFunction)
+            {
+                case "Bed" when length >= 1800:
+                    set.Points.Add(Item(FurnitureType.Bed, length / 2));
+                    break;
+                case "Bath" when length >= 2000:
+                    set.Corners.Add(new FurnitureCorner(FurnitureType.Shower, new PFLine(a, At(900, 900))));
+                    set.Points.Add(Item(FurnitureType.Toilet, 1200));
+                    set.Points.Add(Item(FurnitureType.Sink, 1700));
+                    break;
+                case "WC" when length >= 600:
+                    set.Points.Add(Item(FurnitureType.Toilet, length / 2));
+                    break;
+                case "Living" when length >= 2000:
+                    set.Points.Add(Item(FurnitureType.Sofa, length / 2));
+                    set.Points.Add(Item(FurnitureType.Table, length / 2, 1500));
+                    break;
+                case "Kitchen" when length >= 1200:
+                    set.Polys.Add(Along(FurnitureType.KitchenCounter));
+                    break;
+                case "Storage" or "WalkInCloset" when length >= 600:
+                    set.Polys.Add(Along(FurnitureType.Shelving));
+                    break;
+                case "FuseBox" when length >= 600:
+                    set.Points.Add(Item(FurnitureType.MeterBox, length / 2));
+                    break;
+                default:
+                    return null;
+            }
+
+            return set;
+        }
+
+        private static Room Neighbour(Plan plan, Room room, PFLine piece)
+        {
+            return plan.Rooms.FirstOrDefault(o => o != room && On(piece, o.Boundary.ExplodeToLines()));
+        }
+
+        private static bool On(PFLine piece, IEnumerable<PFLine> segments)
+        {
+            return segments.Any(s => Clip.Distance(piece.Start(), s.Start(), s.End()) <= Tolerance && Clip.Distance(piece.End(), s.Start(), s.End()) <= Tolerance);
+        }
+
+        private static IntPoint Project(IntPoint p, IntPoint a, IntPoint b)
+        {
+            double dx = b.X - a.X, dy = b.Y - a.Y;
+            double t = Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / (dx * dx + dy * dy), 0, 1);
+            return Clip.P(a.X + t * dx, a.Y + t * dy);
+        }
+
+        // The edge cut at every splitter point lying on it; neighbouring pieces of the same kind are joined again.
+        private static IEnumerable<(PFLine, string)> Pieces(PFLine edge, IEnumerable<IntPoint> splitters, Func<PFLine, string> kindOf)
+        {
+            IntPoint a = edge.Start(), b = edge.End();
+            double length = edge.Length();
+            var cuts = splitters.Where(p => Clip.Distance(p, a, b) <= Tolerance).Select(p => Project(p, a, b))
+                .Select(p => (p, t: Math.Sqrt(Math.Pow(p.X - a.X, 2) + Math.Pow(p.Y - a.Y, 2))))
+                .Where(c => c.t > Tolerance && c.t < length - Tolerance).OrderBy(c => c.t).Select(c => c.p).Append(b);
+            IntPoint start = a, end = a;
+            string kind = null;
+            foreach (var cut in cuts)
+            {
+                if (cut.X == end.X && cut.Y == end.Y)
+                {
+                    continue;
+                }
+
+                string next = kindOf(new PFLine(end, cut));
+                if (kind != null && next != kind)
+                {
+                    yield return (new PFLine(start, end), kind);
+                    start = end;
+                }
+
+                kind = next;
+                end = cut;
+            }
+
+            if (kind != null)
+            {
+                yield return (new PFLine(start, end), kind);
+            }
+        }
+
+        // The rooms are valid polygons that cover the boundary exactly once.
+        private bool Tiles(List<PFPolygon> polygons)
+        {
+            var rooms = Clip.Paths(polygons);
+            if (rooms.Any(r => r.Count < 3 || Clipper.Area(r) <= 0))
+            {
+                return false;
+            }
+
+            var outline = Clip.Paths(new[] { boundary });
+            double area = Clipper.Area(outline), tolerance = 1e-3 * area;
+            var union = Clipper.Union(rooms, FillRule.NonZero);
+            return Math.Abs(rooms.Sum(r => Clipper.Area(r)) - area) <= tolerance
+                && Math.Abs(Clipper.Area(union) - area) <= tolerance
+                && Math.Abs(Clipper.Area(Clipper.Intersect(union, outline, FillRule.NonZero)) - area) <= tolerance;
+        }
+    }
+}
