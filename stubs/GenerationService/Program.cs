@@ -1,7 +1,7 @@
 // Stand-in for the remote TorbeFen generation service (not served here): it lays out the rooms on this machine.
 // Start: dotnet run --project stubs/GenerationService -- --urls http://127.0.0.1:5080 [--limit N]
+// --limit: generation attempts per e-mail address and month (default 100000).
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -29,7 +29,7 @@ namespace GenerationService
         {
             int limitIndex = Array.IndexOf(args, "--limit");
             int limit = limitIndex >= 0 ? int.Parse(args[limitIndex + 1]) : 100000;
-            var attempts = new ConcurrentDictionary<string, int>();
+            var attempts = new Dictionary<string, int>();
             var builder = WebApplication.CreateBuilder(args.Where((a, i) => limitIndex < 0 || i < limitIndex || i > limitIndex + 1).ToArray());
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
@@ -40,23 +40,23 @@ namespace GenerationService
                 string period = now.ToString("yyyy-MM");
                 string key = (body.EmailAddress ?? "") + "|" + period;
                 var answer = new Dictionary<string, object> { ["ok"] = true };
-                if (body.Operation != "GetUsage")
+                bool usageOnly = body.Operation == "GetUsage", allowed;
+                int usage;
+                lock (attempts)
                 {
-                    lock (attempts)
-                    {
-                        if (attempts.GetValueOrDefault(key) >= limit)
-                        {
-                            answer["ok"] = false;
-                            answer["feedback"] = "Monthly attempt limit reached. " + limit + " attempts per month; the count resets on the first of next month.";
-                            answer["errorCode"] = "LIMIT";
-                        }
-                        else
-                            attempts[key] = attempts.GetValueOrDefault(key) + 1;
-                    }
-                    if ((bool)answer["ok"])
-                        Layout(body, answer);
+                    attempts.TryGetValue(key, out usage);
+                    allowed = !usageOnly && usage < limit;
+                    if (allowed)
+                        attempts[key] = ++usage;
                 }
-                int usage = attempts.GetValueOrDefault(key);
+                if (allowed)
+                    Layout(body, answer);
+                else if (!usageOnly)
+                {
+                    answer["ok"] = false;
+                    answer["feedback"] = "Monthly attempt limit reached. " + limit + " attempts per month; the count resets on the first of next month.";
+                    answer["errorCode"] = "LIMIT";
+                }
                 Console.WriteLine((body.Operation ?? "Generate try " + body.Settings?.TryIndex) + " for " + body.EmailAddress + ": ok " + answer["ok"] + ", usage " + usage + "/" + limit);
                 answer["usage"] = usage;
                 answer["limit"] = limit;

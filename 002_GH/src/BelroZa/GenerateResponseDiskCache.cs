@@ -54,8 +54,3 @@ namespace BelroZa
         }
     }
 }
-
-// Imported by GenerateComponent.cs but holding no types (an empty namespace does not cross assemblies).
-namespace Yolo.Utils
-{
-}

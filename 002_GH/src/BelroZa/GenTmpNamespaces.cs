@@ -1,8 +1,0 @@
-// TEMP (helper gen): empty namespaces until their owners add them.
-namespace Yolo.Drawing
-{
-}
-
-namespace Yolo.Entities.Semantic
-{
-}
