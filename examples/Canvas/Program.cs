@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Newtonsoft.Json.Linq;
 using Rhino;
@@ -89,6 +90,10 @@ foreach ((string id, GH_Component component, JObject inputs) in order)
 
     component.ComputeData();
     Console.WriteLine("== " + id + " (" + component.Name + ")");
+    foreach (Param_Integer named in component.Params.Input.OfType<Param_Integer>().Where(p => p.NamedValues.Count > 0))
+    {
+        Console.WriteLine("  (input " + named.Name + " takes " + string.Join(", ", named.NamedValues.Select(v => v.Key + " = " + v.Value)) + ")");
+    }
     foreach (IGH_Param output in component.Params.Output)
     {
         Console.WriteLine("  " + output.Name + (output.VolatileData.PathCount == 0 ? ": (no data)" : ""));
@@ -166,6 +171,10 @@ string Show(object value)
             return number.ToString(CultureInfo.InvariantCulture);
         default:
             string text = value.ToString();
-            return value.GetType().Name + (text == value.GetType().FullName ? "" : ": " + text);
+            return value.GetType().Name + ": " + (text != value.GetType().FullName ? text : string.Join(", ", value.GetType()
+                .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Select(p => (p.Name, Value: p.GetValue(value)))
+                .Where(p => p.Value?.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType != typeof(object))
+                .Select(p => p.Name + " = " + p.Value)));
     }
 }
