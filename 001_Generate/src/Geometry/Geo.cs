@@ -57,6 +57,15 @@ namespace Geometry
             return new Paths64(polygons.Select(p => new Path64(p.Points.Select(q => new Point64(q.X, q.Y)))));
         }
 
+        // Every path counter-clockwise, so that overlapping polygons add up under FillRule.NonZero.
+        internal static Paths64 ToPositivePaths(IEnumerable<PFMultiPoint> polygons)
+        {
+            Paths64 paths = ToPaths(polygons);
+            foreach (Path64 path in paths.Where(p => !Clipper.IsPositive(p)))
+                path.Reverse();
+            return paths;
+        }
+
         internal static List<PFPolygon> FromPaths(Paths64 paths)
         {
             return paths.Select(p => new PFPolygon(p.Select(q => new IntPoint(q.X, q.Y)))).ToList();

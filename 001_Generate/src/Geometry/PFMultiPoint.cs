@@ -103,10 +103,22 @@ namespace Geometry
 
         public double Distance(PFPoint point)
         {
+            var (x, y) = Nearest(point.X, point.Y);
+            return Math.Sqrt(Math.Pow(x - point.X, 2) + Math.Pow(y - point.Y, 2));
+        }
+
+        public IntPoint ClosestPoint(IntPoint point)
+        {
+            var (x, y) = Nearest(point.X, point.Y);
+            return new IntPoint((long)Math.Round(x), (long)Math.Round(y));
+        }
+
+        private (double X, double Y) Nearest(long x, long y)
+        {
             IntPoint a = Start(), b = End();
             double dx = b.X - a.X, dy = b.Y - a.Y, lengthSquared = dx * dx + dy * dy;
-            double t = lengthSquared == 0 ? 0 : Math.Clamp(((point.X - a.X) * dx + (point.Y - a.Y) * dy) / lengthSquared, 0, 1);
-            return Math.Sqrt(Math.Pow(a.X + t * dx - point.X, 2) + Math.Pow(a.Y + t * dy - point.Y, 2));
+            double t = lengthSquared == 0 ? 0 : Math.Clamp(((x - a.X) * dx + (y - a.Y) * dy) / lengthSquared, 0, 1);
+            return (a.X + t * dx, a.Y + t * dy);
         }
 
         public PFPolygon Thicken(double width)

@@ -58,12 +58,9 @@ namespace Geometry
         // Moves the point onto the nearest point of the polygon's outline.
         public void SnapTo(PFPolygon polygon)
         {
-            PFLine nearest = polygon.ExplodeToLines().OrderBy(l => l.Distance(this)).First();
-            IntPoint a = nearest.Start(), b = nearest.End();
-            double dx = b.X - a.X, dy = b.Y - a.Y, lengthSquared = dx * dx + dy * dy;
-            double t = lengthSquared == 0 ? 0 : System.Math.Clamp(((X - a.X) * dx + (Y - a.Y) * dy) / lengthSquared, 0, 1);
-            X = (long)System.Math.Round(a.X + t * dx);
-            Y = (long)System.Math.Round(a.Y + t * dy);
+            IntPoint p = polygon.ExplodeToLines().OrderBy(l => l.Distance(this)).First().ClosestPoint(ToIntPoint());
+            X = p.X;
+            Y = p.Y;
         }
     }
 }

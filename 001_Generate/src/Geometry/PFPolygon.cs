@@ -80,19 +80,9 @@ namespace Geometry
             return new Path64(Points.Select(p => new Point64(p.X, p.Y)));
         }
 
-        public List<PFPolygon> Intersection(IEnumerable<PFPolygon> others)
-        {
-            return Geo.FromPaths(Clipper.Intersect(Geo.ToPaths(new[] { this }), Geo.ToPaths(others), FillRule.NonZero));
-        }
-
         public IEnumerable<PFPolygon> ClipDifference(IEnumerable<PFPolygon> others)
         {
             return Geo.FromPaths(Clipper.Difference(Geo.ToPaths(new[] { this }), Geo.ToPaths(others), FillRule.NonZero));
-        }
-
-        public List<PFPolygon> Offset(double delta)
-        {
-            return Geo.FromPaths(Clipper.InflatePaths(Geo.ToPaths(new[] { this }), delta, JoinType.Miter, EndType.Polygon));
         }
 
         // The lines that run through the inside of the polygon: fully inside or on it, but not along its outline.

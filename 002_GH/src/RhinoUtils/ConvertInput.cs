@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Geometry;
 using Rhino;
-using Rhino.Geometry;
 
 namespace RhinoUtils
 {

@@ -66,7 +66,7 @@ namespace RhinoUtils
                 .FirstOrDefault(p => room.Boundary.Contains(p.Points[0])) ?? room.Boundary;
             return new RhinoRoom(
                 conversion.IntPointToRhinoPoint(room.Boundary.Centroid()),
-                Math.Abs(room.Boundary.Area()) / (conversion.Factor * conversion.Factor),
+                room.Boundary.Area() / (conversion.Factor * conversion.Factor),
                 conversion.ToCurve(room.Boundary.Points, true),
                 conversion.ToCurve(interior.Points, true),
                 room.RoomFunction);

@@ -25,7 +25,7 @@ namespace Planning.Filters
             Rotation = AxisAlignment(boundary);
             PFPolygon rotatedBoundary = boundary.DeepCopy();
             var points = entrancePoints.Select(p => p.DeepCopy()).ToList();
-            var lines = entranceLines.Select(l => new PFLine(l.Start(), l.End())).ToList();
+            var lines = entranceLines.Select(l => l.DeepCopy()).ToList();
             var rotatedFacades = facades.Select(f => new PFPolyline(f.Points)).ToList();
             foreach (PFMultiPoint geometry in new PFMultiPoint[] { rotatedBoundary }.Concat(lines).Concat(rotatedFacades))
             {

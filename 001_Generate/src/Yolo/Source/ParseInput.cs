@@ -58,9 +58,9 @@ namespace Yolo
                 Rooms = functions.Select((f, i) => new Room(polygons[i], f)).ToArray(),
             };
             var edges = boundary.ExplodeToLines();
-            var nearest = edges.OrderBy(e => Clip.Distance(entrance, e.Start(), e.End())).First();
+            var nearest = edges.OrderBy(e => e.Distance(new PFPoint(entrance))).First();
             var inward = Clip.Frame(boundary, nearest.Start(), nearest.End()).N;
-            plan.Entrance = new FurniturePoint(FurnitureType.EntranceDoor, new PFPoint(Project(entrance, nearest.Start(), nearest.End())),
+            plan.Entrance = new FurniturePoint(FurnitureType.EntranceDoor, new PFPoint(nearest.ClosestPoint(entrance)),
                 Math.Atan2(-inward.X, inward.Y));
             plan.Meta.ParsedInputToRoomsCorrectly = Tiles(polygons);
             if (!polygons.All(p => p.Points.Count >= 3))
@@ -82,26 +82,26 @@ namespace Yolo
                 }
             }
 
-            plan.BackWall = plan.Rooms.SelectMany(r => r.BackWall).Select(Plan.CopyLine).ToList();
-            plan.NonRoomWall = plan.Rooms.SelectMany(r => r.NonRoomWall).Select(Plan.CopyLine).ToList();
+            plan.BackWall = plan.Rooms.SelectMany(r => r.BackWall).Select(l => l.DeepCopy()).ToList();
+            plan.NonRoomWall = plan.Rooms.SelectMany(r => r.NonRoomWall).Select(l => l.DeepCopy()).ToList();
             plan.InteriorWall = plan.Rooms.SelectMany(r => r.InternalWall)
                 .GroupBy(l => string.Join(";", new[] { l.Start(), l.End() }.Select(p => p.X + "," + p.Y).OrderBy(s => s)))
-                .Select(g => Plan.CopyLine(g.First())).ToList();
+                .Select(g => g.First().DeepCopy()).ToList();
             return plan;
         }
 
         public static void CompletePlan(Plan plan, bool _)
         {
-            var entrancePoint = plan.Entrance?.Point.ToIntPoint();
+            var entrancePoint = plan.Entrance?.Point;
             var entranceRoom = entrancePoint == null ? null : plan.Rooms
-                .Where(r => r.Boundary.ExplodeToLines().Any(e => Clip.Distance(entrancePoint.Value, e.Start(), e.End()) <= Tolerance))
+                .Where(r => r.Boundary.ExplodeToLines().Any(e => e.Distance(entrancePoint) <= Tolerance))
                 .OrderBy(r => IsOpen(r.RoomFunction) ? 0 : 1).FirstOrDefault();
             for (int i = 0; i < plan.Rooms.Length; i++)
             {
                 var room = plan.Rooms[i];
                 var shared = room.InternalWall.Where(l => l.Length() >= MinDoorWall).ToList();
                 var preferred = shared.Where(l => Neighbour(plan, room, l) is Room other && IsOpen(other.RoomFunction)).ToList();
-                room.DoorDesigner = new DoorDesigner { DoorOptions = (preferred.Any() ? preferred : shared).Select(l => new DoorLine(Plan.CopyLine(l))).ToList() };
+                room.DoorDesigner = new DoorDesigner { DoorOptions = (preferred.Any() ? preferred : shared).Select(l => new DoorLine(l.DeepCopy())).ToList() };
                 if (room == entranceRoom)
                 {
                     room.Entrance = new DoorPoint(plan.Entrance.Point, ExternalFurnitureLibrary.Sizes[FurnitureType.EntranceDoor].Width);
@@ -117,12 +117,12 @@ namespace Yolo
                         ExternalFurnitureLibrary.Sizes[FurnitureType.InteriorDoor].Width);
                 }
 
-                var door = room.Entrance.Point.ToIntPoint();
+                var door = room.Entrance.Point;
                 room.FurnitureDesigner = new FurnitureDesigner
                 {
                     FurnitureOptions = room.Boundary.ExplodeToLines()
-                        .OrderBy(e => Clip.Distance(door, e.Start(), e.End()) <= Tolerance ? 1 : 0).ThenByDescending(e => e.Length())
-                        .Select(e => Furnish(room, e, door)).Where(s => s != null).ToList()
+                        .OrderBy(e => e.Distance(door) <= Tolerance ? 1 : 0).ThenByDescending(e => e.Length())
+                        .Select(e => Furnish(room, e, door.ToIntPoint())).Where(s => s != null).ToList()
                 };
             }
         }
@@ -137,7 +137,7 @@ namespace Yolo
         private static FurnitureSet Furnish(Room room, PFLine wall, IntPoint door)
         {
             IntPoint a = wall.Start(), b = wall.End();
-            if (Clip.Distance(door, a, a) < Clip.Distance(door, b, b))
+            if (Geo.Distance(door, a) < Geo.Distance(door, b))
             {
                 (a, b) = (b, a);
             }
@@ -190,14 +190,7 @@ namespace Yolo
 
         private static bool On(PFLine piece, IEnumerable<PFLine> segments)
         {
-            return segments.Any(s => Clip.Distance(piece.Start(), s.Start(), s.End()) <= Tolerance && Clip.Distance(piece.End(), s.Start(), s.End()) <= Tolerance);
-        }
-
-        private static IntPoint Project(IntPoint p, IntPoint a, IntPoint b)
-        {
-            double dx = b.X - a.X, dy = b.Y - a.Y;
-            double t = Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / (dx * dx + dy * dy), 0, 1);
-            return Clip.P(a.X + t * dx, a.Y + t * dy);
+            return segments.Any(s => s.Distance(new PFPoint(piece.Start())) <= Tolerance && s.Distance(new PFPoint(piece.End())) <= Tolerance);
         }
 
         // The edge cut at every splitter point lying on it; neighbouring pieces of the same kind are joined again.
@@ -205,8 +198,8 @@ namespace Yolo
         {
             IntPoint a = edge.Start(), b = edge.End();
             double length = edge.Length();
-            var cuts = splitters.Where(p => Clip.Distance(p, a, b) <= Tolerance).Select(p => Project(p, a, b))
-                .Select(p => (p, t: Math.Sqrt(Math.Pow(p.X - a.X, 2) + Math.Pow(p.Y - a.Y, 2))))
+            var cuts = splitters.Where(p => edge.Distance(new PFPoint(p)) <= Tolerance).Select(edge.ClosestPoint)
+                .Select(p => (p, t: Geo.Distance(a, p)))
                 .Where(c => c.t > Tolerance && c.t < length - Tolerance).OrderBy(c => c.t).Select(c => c.p).Append(b);
             IntPoint start = a, end = a;
             string kind = null;
@@ -237,13 +230,13 @@ namespace Yolo
         // The rooms are valid polygons that cover the boundary exactly once.
         private bool Tiles(List<PFPolygon> polygons)
         {
-            var rooms = Clip.Paths(polygons);
+            var rooms = Geo.ToPositivePaths(polygons);
             if (rooms.Any(r => r.Count < 3 || Clipper.Area(r) <= 0))
             {
                 return false;
             }
 
-            var outline = Clip.Paths(new[] { boundary });
+            var outline = Geo.ToPositivePaths(new[] { boundary });
             double area = Clipper.Area(outline), tolerance = 1e-3 * area;
             var union = Clipper.Union(rooms, FillRule.NonZero);
             return Math.Abs(rooms.Sum(r => Clipper.Area(r)) - area) <= tolerance

@@ -13,7 +13,7 @@ namespace Yolo.DoorPlacing
 
         internal DoorLine Copy()
         {
-            return new DoorLine(new PFLine(Line.Start(), Line.End()));
+            return new DoorLine(Line.DeepCopy());
         }
     }
 }

@@ -33,14 +33,14 @@ namespace Yolo.DrawingPlan
             int ext = CustomSettingsPresenter.CustomSettings.SelectedWallWidthExterior;
             int inn = CustomSettingsPresenter.CustomSettings.SelectedWallWidthInterior;
             var drawing = new Drawing();
-            var boundary = Clip.Paths(new[] { plan.Boundary });
+            var boundary = Geo.ToPositivePaths(new[] { plan.Boundary });
             var ring = Clipper.Difference(boundary, Clipper.InflatePaths(boundary, -ext, JoinType.Miter, EndType.Polygon), FillRule.NonZero);
             var openings = new List<PFPolygon>();
             foreach (var room in plan.Rooms.Where(r => r.Entrance != null))
             {
                 DoorPoint door = room.Entrance;
                 IntPoint p = door.Point.ToIntPoint();
-                var wall = room.Boundary.ExplodeToLines().OrderBy(l => Clip.Distance(p, l.Start(), l.End())).First();
+                var wall = room.Boundary.ExplodeToLines().OrderBy(l => l.Distance(door.Point)).First();
                 var (u, n) = Clip.Frame(room.Boundary, wall.Start(), wall.End());
                 openings.Add(Clip.Box(p.X, p.Y, u, door.Width / 2.0, ext + inn));
                 double s = door.Mirrored ? -1 : 1, w = door.Width;
@@ -52,11 +52,11 @@ namespace Yolo.DrawingPlan
                 drawing.FurniturePoints.Add(new FurniturePoint(type, new PFPoint(p), Math.Atan2(-n.X, n.Y)) { Mirrored = door.Mirrored });
             }
 
-            var holes = Clip.Paths(openings);
-            drawing.ExteriorWalls = Clip.Polygons(Clipper.Difference(ring, holes, FillRule.NonZero));
-            var interior = Clip.Paths(plan.InteriorWall.Select(l => Clip.Box(l.Start(), l.End(), inn / 2.0)));
+            var holes = Geo.ToPositivePaths(openings);
+            drawing.ExteriorWalls = Geo.FromPaths(Clipper.Difference(ring, holes, FillRule.NonZero));
+            var interior = Geo.ToPositivePaths(plan.InteriorWall.Select(l => l.Thicken(inn)));
             holes.AddRange(ring);
-            drawing.InteriorWalls = Clip.Polygons(Clipper.Difference(Clipper.Union(interior, FillRule.NonZero), holes, FillRule.NonZero));
+            drawing.InteriorWalls = Geo.FromPaths(Clipper.Difference(Clipper.Union(interior, FillRule.NonZero), holes, FillRule.NonZero));
 
             foreach (var room in plan.Rooms)
             {
@@ -113,7 +113,7 @@ namespace Yolo.DrawingPlan
                 ExteriorWalls = ExteriorWalls.Select(p => p.DeepCopy()).ToList(),
                 InteriorWalls = InteriorWalls.Select(p => p.DeepCopy()).ToList(),
                 Doors = Doors.Select(p => p.DeepCopy()).ToList(),
-                Glass = Glass.Select(Plan.CopyLine).ToList(),
+                Glass = Glass.Select(l => l.DeepCopy()).ToList(),
                 WindowFrames = WindowFrames.Select(p => p.DeepCopy()).ToList(),
                 FurniturePolygons = FurniturePolygons.Select(p => p.DeepCopy()).ToList(),
                 FurniturePoints = FurniturePoints.Select(p => p.Copy()).ToList(),
@@ -126,7 +126,7 @@ namespace Yolo.DrawingPlan
         }
     }
 
-    // Small integer-mm geometry helpers on top of Clipper2 for the plan code.
+    // Small integer-mm helpers for the plan code: rounding, a wall's frame, rectangles.
     internal static class Clip
     {
         internal static IntPoint P(double x, double y)
@@ -134,39 +134,10 @@ namespace Yolo.DrawingPlan
             return new IntPoint((long)Math.Round(x), (long)Math.Round(y));
         }
 
-        internal static Paths64 Paths(IEnumerable<PFPolygon> polygons)
-        {
-            var paths = new Paths64();
-            foreach (var polygon in polygons)
-            {
-                var path = new Path64(polygon.Points.Select(p => new Point64(p.X, p.Y)));
-                if (!Clipper.IsPositive(path))
-                {
-                    path.Reverse();
-                }
-
-                paths.Add(path);
-            }
-
-            return paths;
-        }
-
-        internal static List<PFPolygon> Polygons(Paths64 paths)
-        {
-            return paths.Select(path => new PFPolygon(path.Select(p => new IntPoint(p.X, p.Y)))).ToList();
-        }
-
-        internal static double Distance(IntPoint p, IntPoint a, IntPoint b)
-        {
-            double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
-            double t = l2 == 0 ? 0 : Math.Clamp(((p.X - a.X) * dx + (p.Y - a.Y) * dy) / l2, 0, 1);
-            return Math.Sqrt(Math.Pow(p.X - a.X - t * dx, 2) + Math.Pow(p.Y - a.Y - t * dy, 2));
-        }
-
         // Unit direction a->b and the unit normal pointing into the polygon.
         internal static ((double X, double Y) U, (double X, double Y) N) Frame(PFPolygon polygon, IntPoint a, IntPoint b)
         {
-            double len = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
+            double len = Geo.Distance(a, b);
             (double X, double Y) u = ((b.X - a.X) / len, (b.Y - a.Y) / len), n = (-u.Y, u.X);
             bool inside = polygon.Contains(P((a.X + b.X) / 2.0 + n.X * 10, (a.Y + b.Y) / 2.0 + n.Y * 10));
             return (u, inside ? n : (-n.X, -n.Y));
@@ -177,12 +148,6 @@ namespace Yolo.DrawingPlan
         {
             return new PFPolygon(new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }.Select(k =>
                 P(cx + k.Item1 * halfU * u.X - k.Item2 * halfV * u.Y, cy + k.Item1 * halfU * u.Y + k.Item2 * halfV * u.X)));
-        }
-
-        internal static PFPolygon Box(IntPoint a, IntPoint b, double halfWidth)
-        {
-            double len = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
-            return Box((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0, ((b.X - a.X) / len, (b.Y - a.Y) / len), len / 2, halfWidth);
         }
     }
 }

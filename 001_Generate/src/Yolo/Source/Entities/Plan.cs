@@ -75,10 +75,10 @@ namespace Yolo.Entities
             {
                 Boundary = Boundary.DeepCopy(),
                 Facades = Facades.Select(f => f.DeepCopy()).ToList(),
-                BackWall = BackWall.Select(CopyLine).ToList(),
-                InteriorWall = InteriorWall.Select(CopyLine).ToList(),
-                NonRoomWall = NonRoomWall.Select(CopyLine).ToList(),
-                VirtualDividers = VirtualDividers.Select(CopyLine).ToList(),
+                BackWall = BackWall.Select(l => l.DeepCopy()).ToList(),
+                InteriorWall = InteriorWall.Select(l => l.DeepCopy()).ToList(),
+                NonRoomWall = NonRoomWall.Select(l => l.DeepCopy()).ToList(),
+                VirtualDividers = VirtualDividers.Select(l => l.DeepCopy()).ToList(),
                 Entrance = Entrance?.Copy(),
                 Rooms = Rooms.Select(r => r.Copy()).ToArray(),
                 Meta = Meta.Copy(),
@@ -94,11 +94,6 @@ namespace Yolo.Entities
             }
 
             return copy;
-        }
-
-        internal static PFLine CopyLine(PFLine line)
-        {
-            return new PFLine(line.Start(), line.End());
         }
 
         private IEnumerable<PFMultiPoint> Geometries()

@@ -41,10 +41,10 @@ namespace Yolo.Entities
         {
             return new Room(Boundary.DeepCopy(), RoomFunction)
             {
-                Facade = Facade.Select(Plan.CopyLine).ToList(),
-                BackWall = BackWall.Select(Plan.CopyLine).ToList(),
-                InternalWall = InternalWall.Select(Plan.CopyLine).ToList(),
-                NonRoomWall = NonRoomWall.Select(Plan.CopyLine).ToList(),
+                Facade = Facade.Select(l => l.DeepCopy()).ToList(),
+                BackWall = BackWall.Select(l => l.DeepCopy()).ToList(),
+                InternalWall = InternalWall.Select(l => l.DeepCopy()).ToList(),
+                NonRoomWall = NonRoomWall.Select(l => l.DeepCopy()).ToList(),
                 Entrance = Entrance?.Copy(),
                 DoorDesigner = DoorDesigner.Copy(),
                 FurnitureDesigner = FurnitureDesigner.Copy(),

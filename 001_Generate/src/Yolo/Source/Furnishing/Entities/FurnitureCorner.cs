@@ -37,7 +37,7 @@ namespace Yolo.Furnishing.Entities
 
         internal FurnitureCorner Copy()
         {
-            return new FurnitureCorner(Type, new PFLine(Line.Start(), Line.End()));
+            return new FurnitureCorner(Type, Line.DeepCopy());
         }
     }
 }

@@ -4,7 +4,6 @@ namespace Yolo.Furnishing.Entities
     using System.Linq;
     using ClipperLib;
     using Geometry;
-    using Yolo.DrawingPlan;
     using Yolo.Furnishing;
 
     // Furniture along a wall: Polyline is its centre line, the depth comes from the type.
@@ -23,7 +22,7 @@ namespace Yolo.Furnishing.Entities
         internal IEnumerable<PFPolygon> Outlines()
         {
             int depth = ExternalFurnitureLibrary.Sizes[Type].Depth;
-            return Polyline.ExplodeToLines().Select(l => Clip.Box(l.Start(), l.End(), depth / 2.0));
+            return Polyline.ExplodeToLines().Select(l => l.Thicken(depth));
         }
 
         public void Rotate(IntPoint anchor, double radians)
