@@ -94,7 +94,8 @@ namespace BelroZa.Tests
             Assert.False(Wall(drawing.ExteriorWalls, 5000, 100));
             Assert.False(Wall(drawing.ExteriorWalls, 5000, 4000));
             Assert.Equal(8, drawing.Doors.Count);
-            Assert.Equal(4, drawing.Glass.Count);
+            Assert.Equal(5, drawing.Glass.Count);
+            Assert.DoesNotContain(drawing.Glass, g => g.Distance(new PFPoint(5000, 100)) < 300);
             Assert.Equal(4, drawing.FurniturePoints.Count(p => p.Type is Yolo.Furnishing.FurnitureType.InteriorDoor or Yolo.Furnishing.FurnitureType.EntranceDoor));
         }
 

@@ -143,8 +143,12 @@ namespace Yolo
             }
 
             var (u, n) = Clip.Frame(room.Boundary, a, b);
-            double length = wall.Length(), rotation = Math.Atan2(-n.X, n.Y);
-            IntPoint At(double along, double off) => Clip.P(a.X + u.X * along + n.X * off, a.Y + u.Y * along + n.Y * off);
+            // Laid out clear of the walls: an exterior wall stands inside the boundary, an interior one half in the room.
+            var settings = Settings.CustomSettingsPresenter.CustomSettings;
+            double inset = Math.Max(settings.SelectedWallWidthExterior, settings.SelectedWallWidthInterior / 2.0);
+            double length = wall.Length() - 2 * inset, rotation = Math.Atan2(-n.X, n.Y);
+            IntPoint At(double along, double off) =>
+                Clip.P(a.X + u.X * (inset + along) + n.X * (inset + off), a.Y + u.Y * (inset + along) + n.Y * (inset + off));
             FurniturePoint Item(FurnitureType type, double along, double off = 0) =>
                 new FurniturePoint(type, new PFPoint(At(along, off + ExternalFurnitureLibrary.Sizes[type].Depth / 2.0)), rotation);
             FurnitureLine Along(FurnitureType type) => new FurnitureLine(type, new PFPolyline(new[]
@@ -156,7 +160,7 @@ namespace Yolo
                     set.Points.Add(Item(FurnitureType.Bed, length / 2));
                     break;
                 case "Bath" when length >= 2000:
-                    set.Corners.Add(new FurnitureCorner(FurnitureType.Shower, new PFLine(a, At(900, 900))));
+                    set.Corners.Add(new FurnitureCorner(FurnitureType.Shower, new PFLine(At(0, 0), At(900, 900))));
                     set.Points.Add(Item(FurnitureType.Toilet, 1200));
                     set.Points.Add(Item(FurnitureType.Sink, 1700));
                     break;

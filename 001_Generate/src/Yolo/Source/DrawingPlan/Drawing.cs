@@ -62,16 +62,25 @@ namespace Yolo.DrawingPlan
             {
                 foreach (var piece in room.Facade)
                 {
-                    var (u, n) = Clip.Frame(room.Boundary, piece.Start(), piece.End());
-                    double len = piece.Length() - 2 * ext;
-                    if (len <= 0)
+                    // Glass and frame between the exterior walls at the ends, cut where a door stands in the facade.
+                    IntPoint a = piece.Start();
+                    var (u, n) = Clip.Frame(room.Boundary, a, piece.End());
+                    double length = piece.Length(), from = ext;
+                    var doors = plan.Rooms.Where(r => r.Entrance != null && piece.Distance(r.Entrance.Point) <= 5)
+                        .Select(r => (At: (r.Entrance.Point.X - a.X) * u.X + (r.Entrance.Point.Y - a.Y) * u.Y, Half: r.Entrance.Width / 2.0))
+                        .OrderBy(d => d.At).Append((At: length + ext, Half: 0.0));
+                    foreach (var door in doors)
                     {
-                        continue;
-                    }
+                        double to = Math.Min(door.At - door.Half, length - ext), mid = (from + to) / 2, half = (to - from) / 2;
+                        if (half > 0)
+                        {
+                            double cx = a.X + u.X * mid + n.X * ext / 2, cy = a.Y + u.Y * mid + n.Y * ext / 2;
+                            drawing.Glass.Add(new PFLine(Clip.P(cx - u.X * half, cy - u.Y * half), Clip.P(cx + u.X * half, cy + u.Y * half)));
+                            drawing.WindowFrames.Add(Clip.Box(cx, cy, u, half, ext / 2.0));
+                        }
 
-                    double cx = (piece.Start().X + piece.End().X) / 2.0 + n.X * ext / 2, cy = (piece.Start().Y + piece.End().Y) / 2.0 + n.Y * ext / 2;
-                    drawing.Glass.Add(new PFLine(Clip.P(cx - u.X * len / 2, cy - u.Y * len / 2), Clip.P(cx + u.X * len / 2, cy + u.Y * len / 2)));
-                    drawing.WindowFrames.Add(Clip.Box(cx, cy, u, len / 2, ext / 2.0));
+                        from = Math.Max(from, door.At + door.Half);
+                    }
                 }
 
                 var set = room.FurnitureDesigner.FurnitureOptions.FirstOrDefault();
