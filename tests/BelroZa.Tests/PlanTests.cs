@@ -122,6 +122,9 @@ namespace BelroZa.Tests
             // Bedrooms are 4 x 3 m; inside the walls (200 mm exterior, 100 mm interior) 3.85-3.9 x 2.85 m, 10.97-11.12 m².
             Assert.Single(DimensionalFilter.Apply(plans, new[] { new DimensionalFilter("  BED ", 10, 11.5, 2800) }));
             Assert.Empty(DimensionalFilter.Apply(plans, new[] { new DimensionalFilter("Bed", 11.2, null, null) }));
+            var results = new[] { new Planning.Result(plans, "Successful") };
+            DimensionalFilterResultFilter.Apply(results, new[] { new DimensionalFilter("Bed", 11.2, null, null) });
+            Assert.Equal("All plans were filtered out by dimensional filters.", results[0].Feedback);
             Assert.Empty(DimensionalFilter.Apply(plans, new[] { new DimensionalFilter("bed", null, null, 2900) }));
             Assert.Single(DimensionalFilter.Apply(plans, new[] { new DimensionalFilter("wc", 100, null, null) }));
         }

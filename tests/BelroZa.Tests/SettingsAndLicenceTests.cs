@@ -84,7 +84,11 @@ namespace BelroZa.Tests
         [Fact]
         public void FitSettingsDefaultsAndCaps()
         {
-            var defaults = (FitSettings)Host.Out(Host.Run(new FitSettingsComponent()), 0).Single();
+            var component = new FitSettingsComponent();
+            var units = ((Grasshopper.Kernel.Parameters.Param_Integer)component.Params.Input[6]).NamedValues;
+            Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Meters", 4), units);
+            Assert.DoesNotContain(units, v => v.Key == "Unset");
+            var defaults = (FitSettings)Host.Out(Host.Run(component), 0).Single();
             Assert.Equal(new object[] { 100, 200, 0.98, 1.05, 0.0, 3, (int)Rhino.UnitSystem.Meters },
                 new object[] { defaults.WallWidthInterior, defaults.WallWithExterior, defaults.DownScaling, defaults.UpScaling, defaults.ThresholdScore, defaults.AmountOptions, defaults.UnitSystem });
 
