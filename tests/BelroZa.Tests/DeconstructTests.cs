@@ -47,6 +47,7 @@ namespace BelroZa.Tests
         [Fact]
         public void DeconstructPlanGivesDrawingInDocumentUnitsAndBlocks()
         {
+            Host.Activate();
             var (plan, ghPlan) = MakePlan();
             var c = Host.Run(new DeconstructPlanComponent(), ghPlan);
             List<Curve> Curves(int i) => Host.Out(c, i).Cast<Curve>().ToList();
@@ -80,6 +81,7 @@ namespace BelroZa.Tests
         [Fact]
         public void DeconstructRoomGivesBoundariesFunctionAndItsFurniture()
         {
+            Host.Activate();
             var (_, ghPlan) = MakePlan();
             var rooms = Host.Out(Host.Run(new DeconstructPlanComponent(), ghPlan), 7);
             foreach (GHRoom room in rooms)

@@ -84,6 +84,7 @@ namespace BelroZa.Tests
         [Fact]
         public void FitSettingsDefaultsAndCaps()
         {
+            Host.Activate();
             var component = new FitSettingsComponent();
             var units = ((Grasshopper.Kernel.Parameters.Param_Integer)component.Params.Input[6]).NamedValues;
             Assert.Contains(new System.Collections.Generic.KeyValuePair<string, int>("Meters", 4), units);
@@ -103,6 +104,7 @@ namespace BelroZa.Tests
         [InlineData("Bed", 30.0, 20.0, null, "Min Area cannot be larger than Max Area.")]
         public void DimensionalFilterJob(string function, double? minArea, double? maxArea, double? minDim, string error)
         {
+            Host.Activate();
             GH_Component c = Host.Run(new DimensionalFilterComponent(), function, minArea, maxArea, minDim);
             if (error != null)
             {
