@@ -22,7 +22,7 @@ namespace BelroZa
         }
 
         // Read each time, so the folder follows the app-data folder of the moment.
-        private string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TorbeFen", name);
+        private string Folder => Path.Combine(PluginUtils.Utilities.GetAppDataFolder("TorbeFen"), name);
 
         public string CreateKey(string json, int tries)
         {

@@ -23,12 +23,3 @@ namespace Yolo
         }
     }
 }
-
-// Imported by Generate.cs (and Yolo.Utils by GenerateComponent.cs) but holding no types.
-namespace Yolo.FloorplanMetadata
-{
-}
-
-namespace Yolo.Utils
-{
-}
