@@ -137,7 +137,7 @@ namespace Planning {
 		}
 
 		private void FindBestScalers(IList<LibraryPlanTransformer> bestPlans, bool filterOnDimensions) {
-			for (int planI = 0, j = 0; planI < CustomSettingsPresenter.CustomSettings.AmountPlansFit && planI < bestPlans.Count && j < CustomSettingsPresenter.CustomSettings.AmountPlansFit; planI++) {
+			for (int planI = 0, j = 0; planI < bestPlans.Count && j < CustomSettingsPresenter.CustomSettings.AmountPlansFit; planI++) {
 				LibraryPlanTransformer plan = bestPlans[planI];
 				PFBoundingBox referenceBoundingBox = new PFBoundingBox(plan.fitGeometry.Boundary);
 				var corners = referenceBoundingBox.Corners().ToList();
