@@ -192,6 +192,27 @@ namespace BelroZa.Tests
         }
 
         [Fact]
+        public void PlansFailingTheRoomMinimaDoNotCountTowardsTheAmount()
+        {
+            LibraryFloorplan narrowBed = Lib(9000, 7000);
+            narrowBed.Rooms[1] = new RoomBase(Rect(0, 3500, 2000, 7000), "Bed");
+            narrowBed.Rooms[2] = new RoomBase(Rect(2000, 3500, 9000, 7000), "Bath");
+            var library = new Planlibrary(new[] { narrowBed, Lib(9000, 7000), Lib(9000, 7000) });
+            try
+            {
+                CustomSettingsPresenter.CustomSettings.MinimalAreaBedroom = 10;
+                Result[] results = new FindPlansBatch(new List<Tuple<Tuple<InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>> { Job(Rect(0, 0, 9000, 7000)) },
+                    library, 0.98, 1.05, 2, false).Compute();
+                Assert.Equal(2, results[0].Plans.Count);
+                Assert.All(results[0].Plans, p => Assert.True(p.Rooms.Single(r => r.RoomFunction == "Bed").Boundary.Area() > 10e6));
+            }
+            finally
+            {
+                CustomSettingsPresenter.CustomSettings.MinimalAreaBedroom = 0;
+            }
+        }
+
+        [Fact]
         public void ValidateRefusesDegenerateTinyHugeAndSelfIntersectingBoundaries()
         {
             Assert.True(Validate.ValidateInput(Rect(0, 0, 9000, 7000)).Item1);
