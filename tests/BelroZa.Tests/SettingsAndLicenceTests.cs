@@ -123,7 +123,7 @@ namespace BelroZa.Tests
             string path = Path.Combine(NewAppData(), "settings.json");
             CustomSettingsPresenter.Load(path);
             CustomSettings s = CustomSettingsPresenter.CustomSettings;
-            Assert.False(s.FilterOnDimensions());
+            Assert.Equal(0, s.MinimalAreaBedroom);
             s.EmailAddress = Email;
             s.MinimalAreaBedroom = 9;
             s.SetBeds(2);
@@ -134,7 +134,7 @@ namespace BelroZa.Tests
             CustomSettingsPresenter.Load(path);
             Assert.NotSame(s, CustomSettingsPresenter.CustomSettings);
             Assert.Equal(json, global::Utils.IO.Serialize(CustomSettingsPresenter.CustomSettings, false));
-            Assert.True(CustomSettingsPresenter.CustomSettings.FilterOnDimensions());
+            Assert.Equal(9, CustomSettingsPresenter.CustomSettings.MinimalAreaBedroom);
 
             Assert.Equal(new[] { false, false, true }, s.AllowBeds());
             Assert.Equal(new[] { true }, s.AllowBaths());
@@ -146,7 +146,7 @@ namespace BelroZa.Tests
             Assert.Empty(s.AllowBaths());
             Assert.True(s.SelectedCountryOther && !s.SelectedCountryDE);
             s.ResetGenerateFilters();
-            Assert.False(s.FilterOnDimensions());
+            Assert.Equal(0, s.MinimalAreaBedroom);
         }
     }
 }

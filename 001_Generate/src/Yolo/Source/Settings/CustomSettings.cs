@@ -1,5 +1,3 @@
-using System.Linq;
-using Utils;
 using Yolo.PlanLibrary.Meta;
 
 namespace Yolo.Settings
@@ -73,15 +71,6 @@ namespace Yolo.Settings
             SelectedCountryDE = country == Country.DE;
             SelectedCountryUK = country == Country.UK;
             SelectedCountryOther = !(SelectedCountryNL || SelectedCountryDE || SelectedCountryUK);
-        }
-
-        public bool FilterOnDimensions()
-        {
-            return new[]
-            {
-                MinimalAreaLivingRoom, MinimalAreaBedroom, MinimalAreaBathroom, MinimalAreaWC, MinimalAreaStorage,
-                MinimalDimensionLivingRoom, MinimalDimensionBedroom, MinimalDimensionBathroom, MinimalDimensionWC, MinimalDimensionStorage
-            }.Any(v => !v.AlmostEqualsZero());
         }
 
         public void ResetGenerateFilters()
