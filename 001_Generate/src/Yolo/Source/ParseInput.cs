@@ -133,7 +133,7 @@ namespace Yolo
         }
 
         // One furniture set against the wall, from the room function's recipe, laid out from the end away from the door;
-        // null when the wall is too short.
+        // null when the wall is too short or the furniture does not fit in the room.
         private static FurnitureSet Furnish(Room room, PFLine wall, IntPoint door)
         {
             IntPoint a = wall.Start(), b = wall.End();
@@ -184,7 +184,8 @@ namespace Yolo
                     return null;
             }
 
-            return set;
+            var outlines = set.Points.Select(p => p.Outline()).Concat(set.Polys.SelectMany(l => l.Outlines())).Concat(set.Corners.Select(c => c.Outline()));
+            return outlines.All(o => o.Points.All(room.Boundary.Contains)) ? set : null;
         }
 
         private static Room Neighbour(Plan plan, Room room, PFLine piece)
