@@ -105,14 +105,14 @@ namespace GenerationService
             Rect64 box = Clipper.GetBounds(boundary);
             long[] entrance = { body.Geometry.Entrance.X, body.Geometry.Entrance.Y };
             var result = new Dictionary<string, List<Poly>>();
-            double InsideArea(long[] r) => Math.Abs(Clipper.Area(Clipper.Intersect(boundary, new Paths64 { Clipper.MakePath(new long[] { r[0], r[1], r[2], r[1], r[2], r[3], r[0], r[3] }) }, FillRule.NonZero)));
+            Paths64 Clip(long[] r) => Clipper.Intersect(boundary, new Paths64 { Clipper.MakePath(new long[] { r[0], r[1], r[2], r[1], r[2], r[3], r[0], r[3] }) }, FillRule.NonZero);
+            double InsideArea(long[] r) => Math.Abs(Clipper.Area(Clip(r)));
 
             void Split(long[] r, List<(string Function, double Area)> group, int depth)
             {
                 if (group.Count == 1)
                 {
-                    var pieces = Clipper.Intersect(boundary, new Paths64 { Clipper.MakePath(new long[] { r[0], r[1], r[2], r[1], r[2], r[3], r[0], r[3] }) }, FillRule.NonZero);
-                    foreach (Path64 piece in pieces.Select(q => Clipper.TrimCollinear(q)).Where(q => q.Count > 2))
+                    foreach (Path64 piece in Clip(r).Select(q => Clipper.TrimCollinear(q)).Where(q => q.Count > 2))
                     {
                         if (!result.ContainsKey(group[0].Function))
                             result[group[0].Function] = new List<Poly>();

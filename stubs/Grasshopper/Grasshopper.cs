@@ -102,7 +102,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
@@ -119,19 +118,11 @@ namespace Grasshopper.Kernel
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
             Name = name;
-            NickName = nickname;
-            Description = description;
-            Category = category;
-            SubCategory = subCategory;
             RegisterInputParams(new GH_InputParamManager(this));
             RegisterOutputParams(new GH_OutputParamManager(this));
         }
 
         public string Name { get; }
-        public string NickName { get; }
-        public string Description { get; }
-        public string Category { get; }
-        public string SubCategory { get; }
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
         public abstract Guid ComponentGuid { get; }
         protected virtual Bitmap Icon => null;
@@ -191,7 +182,6 @@ namespace Grasshopper.Kernel
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + exception.Message);
                     }
-                    access.Iteration++;
                 }
             }
         }
@@ -207,7 +197,6 @@ namespace Grasshopper.Kernel
                 this.data = data;
             }
 
-            public int Iteration { get; set; }
             public List<IList> Branches { get; set; }
             public GH_Path Path { get; set; }
             public int Item { get; set; }

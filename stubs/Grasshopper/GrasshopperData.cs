@@ -85,7 +85,6 @@ namespace Grasshopper
         private readonly SortedList<GH_Path, List<T>> branches = new SortedList<GH_Path, List<T>>();
 
         public IList<GH_Path> Paths => branches.Keys;
-        public List<T> Branch(int index) => branches.Values[index];
 
         public void EnsurePath(GH_Path path)
         {
@@ -101,7 +100,7 @@ namespace Grasshopper
             branches[path].AddRange(data);
         }
 
-        IList IGH_DataTree.Branch(int index) => Branch(index);
+        IList IGH_DataTree.Branch(int index) => branches.Values[index];
     }
 }
 

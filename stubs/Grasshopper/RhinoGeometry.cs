@@ -342,32 +342,20 @@ namespace Rhino.Geometry
     public class AreaMassProperties
     {
         public double Area { get; private set; }
-        public Point3d Centroid { get; private set; }
 
-        // Shoelace area and polygon centroid in the XY plane; null for an open curve, as RhinoCommon gives.
+        // Shoelace area in the XY plane; null for an open curve, as RhinoCommon gives.
         public static AreaMassProperties Compute(Curve closedPlanarCurve)
         {
             if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed || !closedPlanarCurve.TryGetPolyline(out Polyline p))
             {
                 return null;
             }
-            double twiceArea = 0, cx = 0, cy = 0;
+            double twiceArea = 0;
             for (int i = 0; i < p.Count - 1; i++)
             {
-                double cross = p[i].X * p[i + 1].Y - p[i + 1].X * p[i].Y;
-                twiceArea += cross;
-                cx += (p[i].X + p[i + 1].X) * cross;
-                cy += (p[i].Y + p[i + 1].Y) * cross;
+                twiceArea += p[i].X * p[i + 1].Y - p[i + 1].X * p[i].Y;
             }
-            if (twiceArea == 0)
-            {
-                return new AreaMassProperties { Area = 0, Centroid = closedPlanarCurve.GetBoundingBox(true).Center };
-            }
-            return new AreaMassProperties
-            {
-                Area = Math.Abs(twiceArea / 2),
-                Centroid = new Point3d(cx / (3 * twiceArea), cy / (3 * twiceArea), p[0].Z)
-            };
+            return new AreaMassProperties { Area = Math.Abs(twiceArea / 2) };
         }
     }
 }

@@ -42,6 +42,16 @@ namespace BelroZa.Tests
         }
 
         [Fact]
+        public void BackWallsFollowSlightlySkewedEdges()
+        {
+            var boundary = new PFPolygon(new[] { new IntPoint(0, 0), new IntPoint(10000, 1), new IntPoint(10000, 8000), new IntPoint(0, 8000) });
+            var facade = new PFPolyline(new[] { new IntPoint(0, 0), new IntPoint(5000, 0) });
+            var walls = boundary.AxisAlignedDifferenceLineLevel(new[] { facade }).Select(w => w.ExplodeToLines().Single()).ToList();
+            Assert.Equal(5000 + 7999 + 10000 + 8000, walls.Sum(l => l.Length()), 0);
+            Assert.Contains(walls, l => (l.Start().X, l.End().X) == (5000, 10000));
+        }
+
+        [Fact]
         public void RotateAndMirror()
         {
             var polygon = new PFPolygon(new[] { new IntPoint(1000, 500), new IntPoint(2000, 500), new IntPoint(2000, 0) });

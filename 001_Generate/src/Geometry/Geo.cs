@@ -29,8 +29,9 @@ namespace Geometry
         // Jaccard index: area of the intersection over area of the union.
         public static double JI(PFPolygon a, PFPolygon b)
         {
-            double union = Clipper.Area(Clipper.Union(ToPaths(new[] { a }), ToPaths(new[] { b }), FillRule.NonZero));
-            return union == 0 ? 0 : Math.Abs(Clipper.Area(Clipper.Intersect(ToPaths(new[] { a }), ToPaths(new[] { b }), FillRule.NonZero))) / Math.Abs(union);
+            Paths64 pathA = ToPaths(new[] { a }), pathB = ToPaths(new[] { b });
+            double union = Clipper.Area(Clipper.Union(pathA, pathB, FillRule.NonZero));
+            return union == 0 ? 0 : Math.Abs(Clipper.Area(Clipper.Intersect(pathA, pathB, FillRule.NonZero))) / Math.Abs(union);
         }
 
         // Drops lines that repeat an earlier one, in either direction.

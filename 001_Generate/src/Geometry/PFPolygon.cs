@@ -88,9 +88,10 @@ namespace Geometry
         // The lines that run through the inside of the polygon: fully inside or on it, but not along its outline.
         public IEnumerable<PFLine> FilterOnFullContainment(IEnumerable<PFLine> lines)
         {
+            PFLine[] outline = ExplodeToLines();
             return lines.Where(l => Contains(l.Start()) && Contains(l.End())
                 && StrictlyContains((l.Start().X + l.End().X) / 2.0, (l.Start().Y + l.End().Y) / 2.0)
-                && !ExplodeToLines().Any(e => Crosses(e, l))).ToList();
+                && !outline.Any(e => Crosses(e, l))).ToList();
         }
 
         // An outline edge properly crossing the line means the line leaves the polygon.
@@ -119,7 +120,8 @@ namespace Geometry
             return centreline.Rectangle(outside, 0, width / 2.0, width / 2.0);
         }
 
-        // Parts of the outline edges not covered by the (axis-aligned) polylines lying on them.
+        // Parts of the outline edges not covered by the polylines lying on them (within 1 mm), measured along each edge's
+        // main axis, so that the edges of a nearly rectilinear outline count too.
         public IEnumerable<PFPolyline> AxisAlignedDifferenceLineLevel(IEnumerable<PFPolyline> polylines)
         {
             var cutters = polylines.SelectMany(p => p.ExplodeToLines()).ToList();
@@ -127,11 +129,13 @@ namespace Geometry
             foreach (PFLine edge in ExplodeToLines().Where(l => l.Length() > 0))
             {
                 IntPoint a = edge.Start(), b = edge.End();
-                bool horizontal = a.Y == b.Y;
+                long dx = b.X - a.X, dy = b.Y - a.Y;
+                bool horizontal = Math.Abs(dx) >= Math.Abs(dy);
                 long Along(IntPoint p) => horizontal ? p.X : p.Y;
+                bool OnEdge(IntPoint p) => Math.Abs((double)dx * (p.Y - a.Y) - (double)dy * (p.X - a.X)) <= edge.Length();
                 long lo = Math.Min(Along(a), Along(b)), hi = Math.Max(Along(a), Along(b));
                 var covered = cutters
-                    .Where(c => horizontal ? c.Start().Y == a.Y && c.End().Y == a.Y : c.Start().X == a.X && c.End().X == a.X)
+                    .Where(c => OnEdge(c.Start()) && OnEdge(c.End()))
                     .Select(c => (Math.Max(Math.Min(Along(c.Start()), Along(c.End())), lo), Math.Min(Math.Max(Along(c.Start()), Along(c.End())), hi)))
                     .Where(c => c.Item1 < c.Item2).OrderBy(c => c.Item1);
                 var free = new List<(long, long)>();
@@ -144,7 +148,11 @@ namespace Geometry
                 }
                 if (cursor < hi)
                     free.Add((cursor, hi));
-                IntPoint At(long v) => horizontal ? new IntPoint(v, a.Y) : new IntPoint(a.X, v);
+                IntPoint At(long v)
+                {
+                    double t = (double)(v - Along(a)) / (Along(b) - Along(a));
+                    return new IntPoint((long)Math.Round(a.X + t * dx), (long)Math.Round(a.Y + t * dy));
+                }
                 result.AddRange(free.Select(f => new PFPolyline(new[] { At(f.Item1), At(f.Item2) })));
             }
             return result;

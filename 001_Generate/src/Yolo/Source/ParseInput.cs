@@ -16,7 +16,7 @@ namespace Yolo
 
     public class ParseInput
     {
-        private const double Tolerance = 5;
+        internal const double Tolerance = 5;
         private const int MinDoorWall = 900;
         private readonly PFPolygon boundary;
         private readonly List<PFPolyline> facades;
@@ -84,9 +84,7 @@ namespace Yolo
 
             plan.BackWall = plan.Rooms.SelectMany(r => r.BackWall).Select(l => l.DeepCopy()).ToList();
             plan.NonRoomWall = plan.Rooms.SelectMany(r => r.NonRoomWall).Select(l => l.DeepCopy()).ToList();
-            plan.InteriorWall = plan.Rooms.SelectMany(r => r.InternalWall)
-                .GroupBy(l => string.Join(";", new[] { l.Start(), l.End() }.Select(p => p.X + "," + p.Y).OrderBy(s => s)))
-                .Select(g => g.First().DeepCopy()).ToList();
+            plan.InteriorWall = Geo.RemoveDuplicates(plan.Rooms.SelectMany(r => r.InternalWall)).Select(l => l.DeepCopy()).ToList();
             return plan;
         }
 

@@ -66,7 +66,7 @@ namespace Yolo.DrawingPlan
                     IntPoint a = piece.Start();
                     var (u, n) = Clip.Frame(room.Boundary, a, piece.End());
                     double length = piece.Length(), from = ext;
-                    var doors = plan.Rooms.Where(r => r.Entrance != null && piece.Distance(r.Entrance.Point) <= 5)
+                    var doors = plan.Rooms.Where(r => r.Entrance != null && piece.Distance(r.Entrance.Point) <= ParseInput.Tolerance)
                         .Select(r => (At: (r.Entrance.Point.X - a.X) * u.X + (r.Entrance.Point.Y - a.Y) * u.Y, Half: r.Entrance.Width / 2.0))
                         .OrderBy(d => d.At).Append((At: length + ext, Half: 0.0));
                     foreach (var door in doors)

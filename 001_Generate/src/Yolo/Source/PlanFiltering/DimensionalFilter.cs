@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using Geometry;
 using Yolo.Entities;
 
 namespace Yolo.PlanFiltering
@@ -31,34 +33,16 @@ namespace Yolo.PlanFiltering
 
         public static List<Plan> Apply(List<Plan> plans, IEnumerable<DimensionalFilter> filters)
         {
-            var active = new List<DimensionalFilter>(filters);
-            var kept = new List<Plan>();
-            foreach (Plan plan in plans)
-            {
-                bool allowed = true;
-                foreach (var room in new Planning.Validation.RoomConfig(plan).InternalRoomPolygons)
-                {
-                    foreach (DimensionalFilter filter in active)
-                    {
-                        if (!allowed || room.RoomFunction.Trim().ToLowerInvariant() != filter.RoomFunction)
-                        {
-                            continue;
-                        }
+            var active = filters.ToList();
+            return plans.Where(plan => new Planning.Validation.RoomConfig(plan).InternalRoomPolygons.All(room =>
+                active.All(f => f.RoomFunction != room.RoomFunction.Trim().ToLowerInvariant() || f.Allows(room.Boundary)))).ToList();
+        }
 
-                        double area = room.Boundary.Area() / 1e6;
-                        allowed = (filter.MinArea == null || area >= filter.MinArea) && (filter.MaxArea == null || area <= filter.MaxArea)
-                            && (filter.MinDimension == null
-                                || room.Boundary.LargestEmptyRectangle(false, new List<Geometry.PFMultiPoint>()).MinSize() >= filter.MinDimension);
-                    }
-                }
-
-                if (allowed)
-                {
-                    kept.Add(plan);
-                }
-            }
-
-            return kept;
+        private bool Allows(PFPolygon room)
+        {
+            double area = room.Area() / 1e6;
+            return (MinArea == null || area >= MinArea) && (MaxArea == null || area <= MaxArea)
+                && (MinDimension == null || room.LargestEmptyRectangle(false, new List<PFMultiPoint>()).MinSize() >= MinDimension);
         }
     }
 }

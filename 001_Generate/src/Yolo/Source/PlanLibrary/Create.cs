@@ -33,7 +33,7 @@ namespace Yolo.PlanLibrary
                 return;
             }
             List<LibraryFloorplan> custom = global::Utils.IO.SafeDeserialize<List<LibraryFloorplan>>(File.ReadAllText(path), false, out bool ok);
-            if (!ok || custom == null || custom.Count == 0)
+            if (!ok || custom.Count == 0)
             {
                 return;
             }

@@ -19,8 +19,8 @@ namespace Yolo.PlanLibrary
 
         public FacadeOrientation(PFPolygon boundary, IEnumerable<PFPoly> facades)
         {
-            long minX = boundary.Points.Min(p => p.X), maxX = boundary.Points.Max(p => p.X);
-            long minY = boundary.Points.Min(p => p.Y), maxY = boundary.Points.Max(p => p.Y);
+            PFBoundingBox box = boundary.MakeBoundingBox();
+            long minX = box.MinX, maxX = box.MaxX, minY = box.MinY, maxY = box.MaxY;
             var intervals = Enumerable.Range(0, 4).Select(_ => new List<Tuple<long, long>>()).ToArray();
             foreach (PFPoly facade in facades)
             {

@@ -1,9 +1,9 @@
 namespace Yolo.Furnishing.Entities
 {
     using System;
-    using System.Linq;
     using ClipperLib;
     using Geometry;
+    using Yolo.DrawingPlan;
     using Yolo.Furnishing;
     using Yolo.Furnishing.Entities.Block;
 
@@ -31,12 +31,7 @@ namespace Yolo.Furnishing.Entities
         public PFPolygon Outline()
         {
             var (w, d) = ExternalFurnitureLibrary.Sizes[Type];
-            double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
-            return new PFPolygon(new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }.Select(k =>
-            {
-                double x = k.Item1 * w / 2.0, y = k.Item2 * d / 2.0;
-                return new IntPoint(Point.X + (long)Math.Round(x * c - y * s), Point.Y + (long)Math.Round(x * s + y * c));
-            }));
+            return Clip.Box(Point.X, Point.Y, (Math.Cos(Rotation), Math.Sin(Rotation)), w / 2.0, d / 2.0);
         }
 
         public void Rotate(IntPoint anchor, double radians)
