@@ -1,4 +1,4 @@
-// Stand-in for Rhino (RhinoCommon document, units, instance definitions) and System.Drawing.Bitmap: a plain stand-in of the host program, not a rebuild of it.
+// Stand-in for Rhino (RhinoCommon document, units, instance definitions): a plain stand-in of the host program, not a rebuild of it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,17 +82,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition Find(string instanceDefinitionName)
         {
             return definitions.FirstOrDefault(d => string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
-        }
-    }
-}
-
-namespace System.Drawing
-{
-    // System.Drawing.Common does not run on Linux; the icons only need a type.
-    public class Bitmap
-    {
-        public Bitmap(int width, int height)
-        {
         }
     }
 }
