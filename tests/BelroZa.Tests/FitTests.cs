@@ -64,7 +64,7 @@ namespace BelroZa.Tests
             var rect = Curve(0, 0, 9, 0, 9, 7, 0, 7, 0, 0);
             var l = Curve(20, 0, 30, 0, 30, 5, 26, 5, 26, 8, 20, 8, 20, 0);
             var c = Host.Run(new FitComponent(), Tree(rect, l), Tree(new Point(new Point3d(4.5, 0, 0)), Curve(24, 0, 26, 0)),
-                Tree(Curve(0, 7, 9, 7), Curve(20, 8, 26, 8)), 2);
+                new Dictionary<GH_Path, IList> { [new GH_Path(0)] = new List<object> { Curve(0, 7, 9, 7) }, [new GH_Path(1)] = new List<object> { Curve(20, 8, 26, 8), Curve(30, 0, 30, 5) } }, 2);
             Assert.Empty(c.RuntimeMessages(GH_RuntimeMessageLevel.Error));
             foreach (var (boundary, branch) in new[] { (rect, 0), (l, 1) })
             {
@@ -189,6 +189,11 @@ namespace BelroZa.Tests
             Assert.Contains("too small", results[1].Feedback);
             Assert.Empty(results[1].Plans);
             Assert.Equal("No Entrances", results[2].Feedback);
+
+            // A plan a little narrower is scored as scaled onto the boundary; a plan far off the area is filtered out.
+            Result scaled = new FindPlansBatch(jobs.Take(1).ToList(), new Planlibrary(new[] { Lib(8800, 7000), Lib(9000, 5000) }), 0.98, 1.05, 3, false).Compute()[0];
+            Assert.All(scaled.Plans, p => Assert.InRange(p.Boundary.Area(), 62e6, 64e6));
+            Assert.Equal(results[0].Plans[0].Meta.FitScore, scaled.Plans[0].Meta.FitScore, 3);
         }
 
         [Fact]

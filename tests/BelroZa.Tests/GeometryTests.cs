@@ -20,6 +20,15 @@ namespace BelroZa.Tests
         }
 
         [Fact]
+        public void UnionAndDifferenceCoverOverlapsOfEitherWinding()
+        {
+            PFPolygon a = Rect(0, 0, 2000, 1000), b = Rect(1000, 0, 3000, 1000);
+            b.Points.Reverse();
+            Assert.Equal(3e6, Assert.Single(Geo.Union(new[] { a, b })).Area());
+            Assert.Empty(Rect(0, 0, 3000, 1000).ClipDifference(new[] { a, b }));
+        }
+
+        [Fact]
         public void LargestEmptyRectangleMaximisesShortSideInsideAndClearOfObstacles()
         {
             var l = new PFPolygon(new[] { new IntPoint(0, 0), new IntPoint(6000, 0), new IntPoint(6000, 2000),

@@ -42,7 +42,7 @@ namespace Geometry
             foreach (PFLine line in lines)
             {
                 IntPoint a = line.Start(), b = line.End();
-                if (seen.Add((a.X, a.Y, b.X, b.Y)) & seen.Add((b.X, b.Y, a.X, a.Y)))
+                if (seen.Add((a.X, a.Y, b.X, b.Y)) & (seen.Add((b.X, b.Y, a.X, a.Y)) | (a.X == b.X & a.Y == b.Y)))
                     result.Add(line);
             }
             return result;
@@ -50,7 +50,7 @@ namespace Geometry
 
         public static List<PFPolygon> Union(IEnumerable<PFPolygon> polygons)
         {
-            return FromPaths(Clipper.Union(ToPaths(polygons), FillRule.NonZero));
+            return FromPaths(Clipper.Union(ToPositivePaths(polygons), FillRule.NonZero));
         }
 
         internal static Paths64 ToPaths(IEnumerable<PFMultiPoint> polygons)

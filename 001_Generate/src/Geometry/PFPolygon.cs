@@ -82,7 +82,7 @@ namespace Geometry
 
         public IEnumerable<PFPolygon> ClipDifference(IEnumerable<PFPolygon> others)
         {
-            return Geo.FromPaths(Clipper.Difference(Geo.ToPaths(new[] { this }), Geo.ToPaths(others), FillRule.NonZero));
+            return Geo.FromPaths(Clipper.Difference(Geo.ToPaths(new[] { this }), Geo.ToPositivePaths(others), FillRule.NonZero));
         }
 
         // The lines that run through the inside of the polygon: fully inside or on it, but not along its outline.

@@ -109,7 +109,7 @@ namespace Planning {
 				// The best match has been computed at this point. With it, backend mutable objects, like geometry, can safely be mutated and new solutions can be attained.
 				Plan present = LibraryPlanToPlan(plan.LibraryPlan);
 				if (present.Meta.ParsedInputToRoomsCorrectly) {
-					present.Meta.FitScore = ComputeScore(plan.fitGeometry);
+					present.Meta.FitScore = ComputeScore(plan.BestFitGeometry);
 					if (present.Meta.FitScore >= minScore) {
 						yield return present;
 					}
@@ -235,7 +235,7 @@ namespace Planning {
 			bool[] wishBathrooms = CustomSettingsPresenter.CustomSettings.AllowBaths();
 			bool bathroomsUnion = wishBathrooms.Any(b => b);
 			bool wishCountry = CustomSettingsPresenter.CustomSettings.SelectedCountryNL | CustomSettingsPresenter.CustomSettings.SelectedCountryDE | CustomSettingsPresenter.CustomSettings.SelectedCountryUK | CustomSettingsPresenter.CustomSettings.SelectedCountryOther;
-			// Make all plans candidates
+			// Make all plans candidates; without the private library filter, the filters below give them their variations.
 			HashSet<ushort> validHashes = new HashSet<ushort>() { 0, 1, 2, 3, 4, 5, 6, 7 };
 			for (int i = 0; i < planLibrary.Floorplans.Length; i++) {
 				if (!planLibrary.Floorplans[i].Meta.External) {
@@ -264,7 +264,7 @@ namespace Planning {
 							continue;
 					} // Compare planLibrary to country filtering
 				} // Only countries the user wants are allowed.
-				referencePlans.Add((ushort)i, validHashes);
+				referencePlans.Add((ushort)i, CustomSettingsPresenter.CustomSettings.FilterOnPrivateLibrary ? validHashes : new HashSet<ushort>());
 			}
 			if (CustomSettingsPresenter.CustomSettings.FilterOnPrivateLibrary) {
 				return referencePlans;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,7 +33,16 @@ namespace Yolo.PlanLibrary
             {
                 return;
             }
-            List<LibraryFloorplan> custom = global::Utils.IO.SafeDeserialize<List<LibraryFloorplan>>(File.ReadAllText(path), false, out bool ok);
+            string text;
+            try
+            {
+                text = File.ReadAllText(path);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return;
+            }
+            List<LibraryFloorplan> custom = global::Utils.IO.SafeDeserialize<List<LibraryFloorplan>>(text, false, out bool ok);
             if (!ok || custom.Count == 0)
             {
                 return;

@@ -117,6 +117,12 @@ namespace Planning.Generate
             }
             if (!ValidatePlanAgainstSettings(plan))
             {
+                duplicate = await CheckDuplicateOrReserveAsync(plan, true).ConfigureAwait(false);
+                if (duplicate.Item1)
+                {
+                    return CreateFailurePublication();
+                }
+                duplicate.Item2.SetResult(true);
                 return () =>
                 {
                     GeneratedUniquePlans.Add(plan);
