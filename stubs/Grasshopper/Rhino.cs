@@ -20,6 +20,8 @@ namespace Rhino
     {
         public const double ZeroTolerance = 1e-12;
         public const double UnsetValue = -1.23432101234321e+308;
+        public const double DefaultDistanceToleranceMillimeters = 0.01;
+        public const double DefaultAngleTolerance = Math.PI / 180;
     }
 
     public class RhinoDoc

@@ -320,6 +320,8 @@ namespace Rhino.Geometry
 
         public Curve DuplicateCurve() => new PolylineCurve(Vertices);
 
+        public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength) => new PolylineCurve(Vertices);
+
         public Curve[] DuplicateSegments() => Segments.Select(s => (Curve)new PolylineCurve(new[] { s.A, s.B })).ToArray();
 
         public bool TryGetPolyline(out Polyline polyline)

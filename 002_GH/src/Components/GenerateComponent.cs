@@ -422,6 +422,7 @@ namespace BelroZa.Components
             catch (Exception e)
             {
                 PluginUtils.ErrorLogging.Logger.LogError(e, "TorbeFen", PluginInfo.version);
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Plan Generate failed: " + e.Message);
             }
         }
 
@@ -868,6 +869,7 @@ namespace BelroZa.Components
 
             double weightedAngle = 0;
             double totalLength = 0;
+            double? referenceAngle = null;
 
             foreach (Curve segment in segments)
             {
@@ -882,6 +884,9 @@ namespace BelroZa.Components
                 }
 
                 double axisAngle = WrapToQuarterTurn(Math.Atan2(dy, dx));
+                // Wrapped near the first edge's angle, so that edges at +45 and -45 degrees do not cancel out.
+                referenceAngle ??= axisAngle;
+                axisAngle = referenceAngle.Value + WrapToQuarterTurn(axisAngle - referenceAngle.Value);
                 weightedAngle += axisAngle * length;
                 totalLength += length;
             }

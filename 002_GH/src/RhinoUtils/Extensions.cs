@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Geometry;
 
 namespace RhinoUtils
@@ -26,9 +27,13 @@ namespace RhinoUtils
             return curve.ClosestPoint(point).DistanceTo(point);
         }
 
+        // A curved curve gives the vertices of its polyline approximation.
         internal static Polyline Vertices(this Curve curve)
         {
-            curve.TryGetPolyline(out Polyline polyline);
+            if (!curve.TryGetPolyline(out Polyline polyline))
+            {
+                curve.ToPolyline(RhinoMath.DefaultDistanceToleranceMillimeters, RhinoMath.DefaultAngleTolerance, 0, 0).TryGetPolyline(out polyline);
+            }
             return polyline;
         }
     }

@@ -348,6 +348,10 @@ namespace BelroZa.Components
                         scoreThreshold,
                         assetsPath);
                 }
+                else
+                {
+                    allInputs[i] = Tuple.Create(Tuple.Create((Planning.InputGeometry)null, input.Item2), (InputGeometryFloat)null, -1, -1, country, scoreThreshold, assetsPath);
+                }
             }
 
             return allInputs;

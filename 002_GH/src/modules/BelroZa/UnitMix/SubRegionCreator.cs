@@ -221,10 +221,10 @@ internal class SubRegionCreator {
 
         bool touchesStart = a.From.EpsilonEquals(b.From, epsilon);
         bool aFromBTo = a.From.EpsilonEquals(b.To, epsilon);
-        bool bFromAFrom = b.From.EpsilonEquals(a.From, epsilon);
+        bool aToBTo = a.To.EpsilonEquals(b.To, epsilon);
         bool bFromATo = b.From.EpsilonEquals(a.To, epsilon);
 
-        bool touchesAny = touchesStart || aFromBTo || bFromAFrom || bFromATo;
+        bool touchesAny = touchesStart || aFromBTo || aToBTo || bFromATo;
         if (!touchesAny && (aFromBTouches || aEndBTouches) && (bFromATouches || bEndATouches)) {
             return true;
         }

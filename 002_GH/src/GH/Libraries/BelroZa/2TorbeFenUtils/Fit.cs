@@ -51,6 +51,10 @@ namespace BelroZa
                     outputs[i] = Tuple.Create(ghPlan, results[i].Feedback);
                     }
                 }
+                else
+                {
+                    outputs[i] = Tuple.Create(new List<GHPlan>(), validatedInput.Item2.Item2);
+                }
             }
 
             return outputs;
@@ -118,7 +122,7 @@ namespace BelroZa
                 if (entrance != null)
                 {
                     var entranceGeometry = GH_Convert.ToGeometryBase(entrance);
-                    if (entranceGeometry.ObjectType != Rhino.DocObjects.ObjectType.Curve && entranceGeometry.ObjectType != Rhino.DocObjects.ObjectType.Point)
+                    if (entranceGeometry == null || entranceGeometry.ObjectType != Rhino.DocObjects.ObjectType.Curve && entranceGeometry.ObjectType != Rhino.DocObjects.ObjectType.Point)
                     {
                         return Tuple.Create(new InputGeometry(), Tuple.Create(false, "Entrances cannot be cast to valid geometry (curve or point)"));
                     }

@@ -17,9 +17,9 @@ namespace BelroZa
             try
             {
                 var branch = ghTree.get_Branch(index);
-                if (branch != null && branch.Count > 0)
+                if (branch != null && branch.Count > 0 && GH_Convert.ToInt32(branch[0], out int converted, GH_Conversion.Both))
                 {
-                    GH_Convert.ToInt32(branch[0], out value, GH_Conversion.Both);
+                    value = converted;
                 }
             }
             catch

@@ -114,7 +114,7 @@ namespace BelroZa.UnitMix
 
                 List<UnitProposal> proposals = new List<UnitProposal>();
 
-                while (true)
+                while (span <= SubRegions.Length)
                 {
                     IEnumerable<int> index_collection = Enumerable.Range(0, span).Select(index => (i + index) % SubRegions.Length);
 
