@@ -242,21 +242,21 @@ namespace Planning {
 					continue;
 				} // Only external plans allowed, else plans internal to a building plan, could be at the edge of a plot.
 				  // Amount rooms function filtering:
-				LibraryFloorplan gtest = planLibrary.Floorplans[i];
+				LibraryFloorplan libraryPlan = planLibrary.Floorplans[i];
 				if (bedroomsUnion) {
-					int bedroomsIndex = gtest.Rooms.Count(r => r.RoomFunction == "Bed");
+					int bedroomsIndex = libraryPlan.Rooms.Count(r => r.RoomFunction == "Bed");
 					if (bedroomsIndex >= wishBedrooms.Length || !wishBedrooms[bedroomsIndex]) {
 						continue;
 					}
 				}
 				if (bathroomsUnion) {
-					int bathroomsIndex = gtest.Rooms.Count(r => r.RoomFunction == "Bath");
+					int bathroomsIndex = libraryPlan.Rooms.Count(r => r.RoomFunction == "Bath");
 					if (bathroomsIndex < 1 || bathroomsIndex > wishBathrooms.Length || !wishBathrooms[bathroomsIndex - 1]) {
 						continue;
 					}
 				}
 				if (wishCountry) {
-					switch (gtest.Meta.Country) {
+					switch (libraryPlan.Meta.Country) {
 						case Yolo.PlanLibrary.Meta.Country.NL when !CustomSettingsPresenter.CustomSettings.SelectedCountryNL:
 						case Yolo.PlanLibrary.Meta.Country.DE when !CustomSettingsPresenter.CustomSettings.SelectedCountryDE:
 						case Yolo.PlanLibrary.Meta.Country.UK when !CustomSettingsPresenter.CustomSettings.SelectedCountryUK:
@@ -504,8 +504,8 @@ namespace Planning {
 			//Jaccard index denoting how well a side of the the library plan aligns to that of the input plan
 			long length = index % 2 == 0 ? Input.Stats.BbInput.DiffX() : Input.Stats.BbInput.DiffY();
 			var open = MultiDomain.IntersectDomains(Input.Stats.FacadeOrientation.OpenDomains[index], domainsCandidate.OpenDomains[index]);
-			var closec = MultiDomain.IntersectDomains(Input.Stats.FacadeOrientation.ClosedDomains[index], domainsCandidate.ClosedDomains[index]);
-			return ((double)open.Sum(domain => domain.Range()) + closec.Sum(domain => domain.Range())) / length;
+			var closed = MultiDomain.IntersectDomains(Input.Stats.FacadeOrientation.ClosedDomains[index], domainsCandidate.ClosedDomains[index]);
+			return ((double)open.Sum(domain => domain.Range()) + closed.Sum(domain => domain.Range())) / length;
 		}
 	}
 }

@@ -59,7 +59,7 @@ namespace Yolo
             };
             var edges = boundary.ExplodeToLines();
             var nearest = edges.OrderBy(e => e.Distance(new PFPoint(entrance))).First();
-            var inward = Clip.Frame(boundary, nearest.Start(), nearest.End()).N;
+            var inward = PlanGeometry.Frame(boundary, nearest.Start(), nearest.End()).N;
             plan.Entrance = new FurniturePoint(FurnitureType.EntranceDoor, new PFPoint(nearest.ClosestPoint(entrance)),
                 Math.Atan2(-inward.X, inward.Y));
             plan.Meta.ParsedInputToRoomsCorrectly = Tiles(polygons);
@@ -111,7 +111,7 @@ namespace Yolo
                 else
                 {
                     var line = room.DoorDesigner.DoorOptions[0].Line;
-                    room.Entrance = new DoorPoint(new PFPoint(Clip.P((line.Start().X + line.End().X) / 2.0, (line.Start().Y + line.End().Y) / 2.0)),
+                    room.Entrance = new DoorPoint(new PFPoint(PlanGeometry.P((line.Start().X + line.End().X) / 2.0, (line.Start().Y + line.End().Y) / 2.0)),
                         ExternalFurnitureLibrary.Sizes[FurnitureType.InteriorDoor].Width);
                 }
 
@@ -140,13 +140,13 @@ namespace Yolo
                 (a, b) = (b, a);
             }
 
-            var (u, n) = Clip.Frame(room.Boundary, a, b);
+            var (u, n) = PlanGeometry.Frame(room.Boundary, a, b);
             // Laid out clear of the walls: an exterior wall stands inside the boundary, an interior one half in the room.
             var settings = Settings.CustomSettingsPresenter.CustomSettings;
             double inset = Math.Max(settings.SelectedWallWidthExterior, settings.SelectedWallWidthInterior / 2.0);
             double length = wall.Length() - 2 * inset, rotation = Math.Atan2(-n.X, n.Y);
             IntPoint At(double along, double off) =>
-                Clip.P(a.X + u.X * (inset + along) + n.X * (inset + off), a.Y + u.Y * (inset + along) + n.Y * (inset + off));
+                PlanGeometry.P(a.X + u.X * (inset + along) + n.X * (inset + off), a.Y + u.Y * (inset + along) + n.Y * (inset + off));
             FurniturePoint Item(FurnitureType type, double along, double off = 0) =>
                 new FurniturePoint(type, new PFPoint(At(along, off + ExternalFurnitureLibrary.Sizes[type].Depth / 2.0)), rotation);
             FurnitureLine Along(FurnitureType type) => new FurnitureLine(type, new PFPolyline(new[]

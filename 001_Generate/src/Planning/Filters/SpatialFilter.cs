@@ -49,9 +49,9 @@ namespace Planning.Filters
         {
             SetMaxAspectRatioMultiplicationAccordingToBoundary(xSize, ySize, floorplanBoundary);
             double ratio = (double)xSize / ySize;
-            double maxRatio = ratio / PlanFitSettings.MaxAspectRatioMultiplication;
-            double minRatio = ratio * PlanFitSettings.MaxAspectRatioMultiplication;
-            AspectRatioDomain = new Domain((long)(maxRatio * 1000), (long)(minRatio * 1000));
+            double minRatio = ratio / PlanFitSettings.MaxAspectRatioMultiplication;
+            double maxRatio = ratio * PlanFitSettings.MaxAspectRatioMultiplication;
+            AspectRatioDomain = new Domain((long)(minRatio * 1000), (long)(maxRatio * 1000));
         }
 
         private void SetMaxAspectRatioMultiplicationAccordingToBoundary(long x, long y, PFPolygon boundary)

@@ -35,7 +35,7 @@ namespace Planning.Generate
             for (int i = 0; i < retainingFacades.Count; i++)
                 retainingFacades[i].Translate(boundaryTranslation);
 
-            List<PFPolyline> readyFacades = facades.Select(f => (f).DeepCopy()).ToList();
+            List<PFPolyline> readyFacades = facades.Select(f => f.DeepCopy()).ToList();
             for (int i = 0; i < readyFacades.Count; i++)
                 readyFacades[i].Translate(boundaryTranslation);
 

@@ -41,13 +41,13 @@ namespace Yolo.DrawingPlan
                 DoorPoint door = room.Entrance;
                 IntPoint p = door.Point.ToIntPoint();
                 var wall = room.Boundary.ExplodeToLines().OrderBy(l => l.Distance(door.Point)).First();
-                var (u, n) = Clip.Frame(room.Boundary, wall.Start(), wall.End());
-                openings.Add(Clip.Box(p.X, p.Y, u, door.Width / 2.0, ext + inn));
+                var (u, n) = PlanGeometry.Frame(room.Boundary, wall.Start(), wall.End());
+                openings.Add(PlanGeometry.Box(p.X, p.Y, u, door.Width / 2.0, ext + inn));
                 double s = door.Mirrored ? -1 : 1, w = door.Width;
                 double hx = p.X - s * u.X * w / 2, hy = p.Y - s * u.Y * w / 2;
-                drawing.Doors.Add(new PFPolyline(new[] { Clip.P(hx, hy), Clip.P(hx + n.X * w, hy + n.Y * w) }));
+                drawing.Doors.Add(new PFPolyline(new[] { PlanGeometry.P(hx, hy), PlanGeometry.P(hx + n.X * w, hy + n.Y * w) }));
                 drawing.Doors.Add(new PFPolyline(Enumerable.Range(0, 9).Select(i => i * Math.PI / 16).Select(t =>
-                    Clip.P(hx + w * (n.X * Math.Cos(t) + s * u.X * Math.Sin(t)), hy + w * (n.Y * Math.Cos(t) + s * u.Y * Math.Sin(t))))));
+                    PlanGeometry.P(hx + w * (n.X * Math.Cos(t) + s * u.X * Math.Sin(t)), hy + w * (n.Y * Math.Cos(t) + s * u.Y * Math.Sin(t))))));
                 var type = door.Point == plan.Entrance?.Point ? FurnitureType.EntranceDoor : FurnitureType.InteriorDoor;
                 drawing.FurniturePoints.Add(new FurniturePoint(type, new PFPoint(p), Math.Atan2(-n.X, n.Y)) { Mirrored = door.Mirrored });
             }
@@ -64,7 +64,7 @@ namespace Yolo.DrawingPlan
                 {
                     // Glass and frame between the exterior walls at the ends, cut where a door stands in the facade.
                     IntPoint a = piece.Start();
-                    var (u, n) = Clip.Frame(room.Boundary, a, piece.End());
+                    var (u, n) = PlanGeometry.Frame(room.Boundary, a, piece.End());
                     double length = piece.Length(), from = ext;
                     var doors = plan.Rooms.Where(r => r.Entrance != null && piece.Distance(r.Entrance.Point) <= ParseInput.Tolerance)
                         .Select(r => (At: (r.Entrance.Point.X - a.X) * u.X + (r.Entrance.Point.Y - a.Y) * u.Y, Half: r.Entrance.Width / 2.0))
@@ -75,8 +75,8 @@ namespace Yolo.DrawingPlan
                         if (half > 0)
                         {
                             double cx = a.X + u.X * mid + n.X * ext / 2, cy = a.Y + u.Y * mid + n.Y * ext / 2;
-                            drawing.Glass.Add(new PFLine(Clip.P(cx - u.X * half, cy - u.Y * half), Clip.P(cx + u.X * half, cy + u.Y * half)));
-                            drawing.WindowFrames.Add(Clip.Box(cx, cy, u, half, ext / 2.0));
+                            drawing.Glass.Add(new PFLine(PlanGeometry.P(cx - u.X * half, cy - u.Y * half), PlanGeometry.P(cx + u.X * half, cy + u.Y * half)));
+                            drawing.WindowFrames.Add(PlanGeometry.Box(cx, cy, u, half, ext / 2.0));
                         }
 
                         from = Math.Max(from, door.At + door.Half);
@@ -136,7 +136,7 @@ namespace Yolo.DrawingPlan
     }
 
     // Small integer-mm helpers for the plan code: rounding, a wall's frame, rectangles.
-    internal static class Clip
+    internal static class PlanGeometry
     {
         internal static IntPoint P(double x, double y)
         {

@@ -41,33 +41,33 @@ namespace Yolo.Library
             };
         }
 
-        private IEnumerable<PFMultiPoint> Geometry()
+        private IEnumerable<PFMultiPoint> Geometries()
         {
             return new PFMultiPoint[] { Boundary }.Concat(InternalWalls).Concat(Facades).Concat(Rooms.Select(r => r.Boundary));
         }
 
         public void MirrorYz()
         {
-            PointMap.Apply(Geometry(), new PFPoint[0], p => new IntPoint(-p.X, p.Y));
+            PointMap.Apply(Geometries(), new PFPoint[0], p => new IntPoint(-p.X, p.Y));
             Entrance.MirrorYZ();
         }
 
         /// <param name="quarterTurns">counter-clockwise quarter turns</param>
         public void Rotate(IntPoint anchor, int quarterTurns)
         {
-            PointMap.Apply(Geometry(), new[] { Entrance.Point }, p => PointMap.QuarterTurn(p, anchor, quarterTurns));
+            PointMap.Apply(Geometries(), new[] { Entrance.Point }, p => PointMap.QuarterTurn(p, anchor, quarterTurns));
             Entrance.Rotation += quarterTurns * Math.PI / 2;
         }
 
         /// <param name="power">1 scales by scaler, -1 undoes it</param>
         public void Scale(IntPoint anchor, Tuple<double, double> scaler, int power)
         {
-            PointMap.Apply(Geometry(), new[] { Entrance.Point }, p => PointMap.Scale(p, anchor, Math.Pow(scaler.Item1, power), Math.Pow(scaler.Item2, power)));
+            PointMap.Apply(Geometries(), new[] { Entrance.Point }, p => PointMap.Scale(p, anchor, Math.Pow(scaler.Item1, power), Math.Pow(scaler.Item2, power)));
         }
 
         public void Translate(IntPoint vector)
         {
-            PointMap.Apply(Geometry(), new[] { Entrance.Point }, p => new IntPoint(p.X + vector.X, p.Y + vector.Y));
+            PointMap.Apply(Geometries(), new[] { Entrance.Point }, p => new IntPoint(p.X + vector.X, p.Y + vector.Y));
         }
     }
 }

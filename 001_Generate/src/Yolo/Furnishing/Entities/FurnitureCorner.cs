@@ -22,7 +22,7 @@ namespace Yolo.Furnishing.Entities
         {
             IntPoint a = Line.Start(), c = Line.End();
             double mx = (a.X + c.X) / 2.0, my = (a.Y + c.Y) / 2.0, hx = (c.X - a.X) / 2.0, hy = (c.Y - a.Y) / 2.0;
-            return new PFPolygon(new[] { a, Clip.P(mx - hy, my + hx), c, Clip.P(mx + hy, my - hx) });
+            return new PFPolygon(new[] { a, PlanGeometry.P(mx - hy, my + hx), c, PlanGeometry.P(mx + hy, my - hx) });
         }
 
         public void Rotate(IntPoint anchor, double radians)

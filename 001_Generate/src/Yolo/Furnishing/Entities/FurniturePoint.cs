@@ -31,7 +31,7 @@ namespace Yolo.Furnishing.Entities
         public PFPolygon Outline()
         {
             var (w, d) = ExternalFurnitureLibrary.Sizes[Type];
-            return Clip.Box(Point.X, Point.Y, (Math.Cos(Rotation), Math.Sin(Rotation)), w / 2.0, d / 2.0);
+            return PlanGeometry.Box(Point.X, Point.Y, (Math.Cos(Rotation), Math.Sin(Rotation)), w / 2.0, d / 2.0);
         }
 
         public void Rotate(IntPoint anchor, double radians)
