@@ -88,9 +88,9 @@ namespace BelroZa
             }
 
             string rhinoPackagesRoot = Path.Combine(appDataRoot, "McNeel", "Rhinoceros", "packages");
-            foreach (string packageVersion in SafeGetDirectories(rhinoPackagesRoot))
+            foreach (string rhinoVersionDirectory in SafeGetDirectories(rhinoPackagesRoot))
             {
-                string packageRoot = Path.Combine(packageVersion, "BelroZa");
+                string packageRoot = Path.Combine(rhinoVersionDirectory, "BelroZa");
                 foreach (string packageVersionDirectory in SafeGetDirectories(packageRoot)
                     .OrderByDescending(GetPackageVersion))
                 {

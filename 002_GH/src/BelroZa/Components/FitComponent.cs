@@ -95,8 +95,8 @@ namespace BelroZa.Components
                 DA.GetDataTree(2, out facadeTreeGh);
                 GH_Structure<GH_Integer> bedTreeGH;
                 DA.GetDataTree(3, out bedTreeGH);
-                GH_Structure<GH_Integer> bathThreeGH;
-                DA.GetDataTree(4, out bathThreeGH);
+                GH_Structure<GH_Integer> bathTreeGH;
+                DA.GetDataTree(4, out bathTreeGH);
                 int countriesAsInt = 0;
                 DA.GetData(5, ref countriesAsInt);
                 Country country = (Country)countriesAsInt;
@@ -156,7 +156,7 @@ namespace BelroZa.Components
 
                 UnitSystem unitSystem = RhinoDoc.ActiveDoc == null ? (UnitSystem)fitSettings.UnitSystem : RhinoDoc.ActiveDoc.ModelUnitSystem;
 
-                List<Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>> allInputs = GetAllInputs(boundaryCurveTreeGh, entranceTreeGh, facadeTreeGh, bedTreeGH, bathThreeGH, country, fitSettings.ThresholdScore, assetsPath, unitSystem).ToList();
+                List<Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>> allInputs = GetAllInputs(boundaryCurveTreeGh, entranceTreeGh, facadeTreeGh, bedTreeGH, bathTreeGH, country, fitSettings.ThresholdScore, assetsPath, unitSystem).ToList();
 
                 if (allInputs.Any(input => input == null))
                 {
@@ -320,7 +320,7 @@ namespace BelroZa.Components
             CustomSettingsPresenter.CustomSettings.FilePathCustomLibrary = privateLibrary;
         }
 
-        private Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>[] GetAllInputs(GH_Structure<GH_Curve> boundaryCurveTreeGh, GH_Structure<IGH_GeometricGoo> entranceTreeGh, GH_Structure<GH_Curve> facadeTreeGh, GH_Structure<GH_Integer> bedTreeGH, GH_Structure<GH_Integer> bathThreeGH, Country country, double scoreThreshold, string assetsPath, UnitSystem unitSystem)
+        private Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>[] GetAllInputs(GH_Structure<GH_Curve> boundaryCurveTreeGh, GH_Structure<IGH_GeometricGoo> entranceTreeGh, GH_Structure<GH_Curve> facadeTreeGh, GH_Structure<GH_Integer> bedTreeGH, GH_Structure<GH_Integer> bathTreeGH, Country country, double scoreThreshold, string assetsPath, UnitSystem unitSystem)
         {
             Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>[] allInputs = new Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>[boundaryCurveTreeGh.PathCount];
             for (int i = 0; i < boundaryCurveTreeGh.PathCount; i++)
@@ -335,7 +335,7 @@ namespace BelroZa.Components
                     InputGeometryFloat floatInputGeo = new InputGeometryFloat(castedInputFloat.Boundary, castedInputFloat.EntrancePoints, castedInputFloat.EntranceLines, castedInputFloat.Facades);
                     floatInputGeo.Simplify();
                     int beds = Utils.GetIntFromBranch(i, bedTreeGH);
-                    int baths = Utils.GetIntFromBranch(i, bathThreeGH);
+                    int baths = Utils.GetIntFromBranch(i, bathTreeGH);
 
                     allInputs[i] = new Tuple<Tuple<Planning.InputGeometry, Tuple<bool, string>>, InputGeometryFloat, int, int, Country, double, string>(
                         new Tuple<Planning.InputGeometry, Tuple<bool, string>>(

@@ -37,14 +37,14 @@ namespace BelroZa.Components
 
             pManager.AddIntegerParameter("Unit System", "U", "Unit System of the Rhino document, only required when using the GH script without a Rhino document", GH_ParamAccess.item, (int)Rhino.UnitSystem.Meters);
             Params.Input[6].Optional = true;
-            Param_Integer sorting = pManager[6] as Param_Integer;
+            Param_Integer paramUnitSystem = pManager[6] as Param_Integer;
             // Add a named value for each supported unit system, using the enum name and its byte value
             foreach (object thisEnum in Enum.GetValues(typeof(Rhino.UnitSystem)))
             {
                 Rhino.UnitSystem unitSystem = (Rhino.UnitSystem)thisEnum;
                 if (!RhinoUtils.Settings.unitSystemTypesToAvoid.Contains(unitSystem))
                 {
-                    sorting.AddNamedValue(thisEnum.ToString(), (int)(byte)thisEnum);
+                    paramUnitSystem.AddNamedValue(thisEnum.ToString(), (int)(byte)thisEnum);
                 }
             }
         }

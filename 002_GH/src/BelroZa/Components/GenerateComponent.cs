@@ -371,8 +371,8 @@ namespace BelroZa.Components
                 Parallel.For(0, uniqueNodeIndexes.Length, branchParallelOptions, i =>
                 {
                     int uniqueNodeIndex = uniqueNodeIndexes[i];
-                    int simBranchIndex = graph.Nodes[uniqueNodeIndex].Item2;
-                    uniqueResults[i] = GeneratePlans(branchInputs[simBranchIndex].GenerateInput, tries);
+                    int rootBranchIndex = graph.Nodes[uniqueNodeIndex].Item2;
+                    uniqueResults[i] = GeneratePlans(branchInputs[rootBranchIndex].GenerateInput, tries);
                 });
 
                 List<ClusterAssignment> assignments = new List<ClusterAssignment>();
@@ -1236,14 +1236,14 @@ namespace BelroZa.Components
                 feedback = firstFailedCompletion.Item3;
             }
 
-            bool trimmed = successfulCompletedPlans.Count > 0;
-            string resultFeedback2 = !string.IsNullOrWhiteSpace(usageLimitFeedback)
+            bool anyCompleted = successfulCompletedPlans.Count > 0;
+            string finalFeedback = !string.IsNullOrWhiteSpace(usageLimitFeedback)
                 ? usageLimitFeedback
-                : trimmed
+                : anyCompleted
                     ? "Successful"
                     : feedback;
 
-            return new Result(successfulCompletedPlans, resultFeedback2);
+            return new Result(successfulCompletedPlans, finalFeedback);
         }
 
         private static Tuple<bool, Plan, string> TryCompleteGeneratedPlan(Plan plan)

@@ -60,16 +60,16 @@ internal class SubRegionCreator {
 
             } else {
                 var pts = BoundaryRegion.Split(new[] { line.ParamBoundary, nextLine.ParamBoundary }).OrderBy(c => c.GetLength()).First().Points().ToList();
-                var entrnace = EntranceRegion.Split(new[] { line.ParamEntrance, nextLine.ParamEntrance }).OrderBy(c => c.GetLength()).First().Points().ToList();
-                entrnace.Reverse();
-                pts.AddRange(entrnace);
+                var entrance = EntranceRegion.Split(new[] { line.ParamEntrance, nextLine.ParamEntrance }).OrderBy(c => c.GetLength()).First().Points().ToList();
+                entrance.Reverse();
+                pts.AddRange(entrance);
                 pts.Add(pts[0]);
 
                 curve = new Rhino.Geometry.PolylineCurve(pts);
             }
 
-            double zeroDistance = Rhino.Geometry.AreaMassProperties.Compute(curve)!.Area;
-            if (zeroDistance.AlmostEqualsZero()) {
+            double area = Rhino.Geometry.AreaMassProperties.Compute(curve)!.Area;
+            if (area.AlmostEqualsZero()) {
                 continue;
             }
 
@@ -280,8 +280,8 @@ internal class SubRegionCreator {
                 var c = lineSegmentsSplits[j];
                 var center = c.PointAtNormalizedLength(0.5);
 
-                rotatedXYPlane.RemapToPlaneSpace(center, out Rhino.Geometry.Point3d reampedPoint);
-                if (reampedPoint.Y < 0) {
+                rotatedXYPlane.RemapToPlaneSpace(center, out Rhino.Geometry.Point3d remappedPoint);
+                if (remappedPoint.Y < 0) {
                     lineSegmentsFiltered.Add(c);
 
                 }
