@@ -10,7 +10,7 @@ namespace BelroZa
         internal double UpScaling { get; set; } = 1.05;
         internal double ThresholdScore { get; set; }
         internal int AmountOptions { get; set; } = 3;
-        internal int UnitSystem { get; set; } = 4;
+        internal int UnitSystem { get; set; } = (int)Rhino.UnitSystem.Meters;
 
         public FitSettings() { }
 

@@ -43,7 +43,7 @@ namespace RhinoUtils
         public IEnumerable<GeometryBase> FurniturePolylines(List<FurniturePoint> furniturePoints)
         {
             return furniturePoints.Where(f => !Settings.Furniture.doors.Contains(f.Type))
-                .Select(f => (GeometryBase)conversion.ToCurve(f.Outline().Points, true))
+                .Select(f => conversion.ToCurve(f.Outline().Points, true))
                 .ToList();
         }
 

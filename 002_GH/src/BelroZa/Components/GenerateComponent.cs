@@ -986,9 +986,8 @@ namespace BelroZa.Components
 
             foreach (PFLine line in lines)
             {
-                PFMultiPoint geometry = line;
-                ClipperLib.IntPoint start = geometry.Start();
-                ClipperLib.IntPoint end = geometry.End();
+                ClipperLib.IntPoint start = line.Start();
+                ClipperLib.IntPoint end = line.End();
 
                 minX = Math.Min(minX, Math.Min(start.X, end.X));
                 maxX = Math.Max(maxX, Math.Max(start.X, end.X));
@@ -998,7 +997,7 @@ namespace BelroZa.Components
 
             long width = maxX - minX;
             long height = maxY - minY;
-            return width <= 19000 && height <= 19000;
+            return width <= Planning.Generate.Settings.maxDimension && height <= Planning.Generate.Settings.maxDimension;
         }
 
         private static Program? BuildProgram(
@@ -1100,10 +1099,9 @@ namespace BelroZa.Components
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = false;
             System.Net.ServicePointManager.UseNagleAlgorithm = false;
-            int maxConcurrentMergeRequests = tries;
             System.Net.ServicePointManager.DefaultConnectionLimit = Math.Max(
                 System.Net.ServicePointManager.DefaultConnectionLimit,
-                maxConcurrentMergeRequests);
+                tries);
 
             Tuple<bool, Plan, string, string>[] attemptResults = Task.WhenAll(Enumerable.Range(0, tries).Select(async i =>
             {
